@@ -1,0 +1,7 @@
+namespace OBNELIX.Clients.CalDav.Helpers
+{
+	internal interface IEqualityComparer<in TDestElem, in TSource>
+    {
+        bool Equals(TDestElem a, TSource b);
+    }
+}

@@ -1,0 +1,77 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml;
+using OBNELIX.Clients.Helpers;
+
+namespace OBNELIX.Clients.CalDav.Helpers
+{
+    internal class XmlToBatchEntriesSelector
+    {
+        readonly string resourceType;
+        readonly string dataNodeName;
+
+        public XmlToBatchEntriesSelector(string resourceType, string dataNodeName)
+        {
+            this.resourceType = resourceType;
+            this.dataNodeName = dataNodeName;
+        }
+
+        NodeData FromNode(XmlElement node)
+        {
+            var nodeData = NodeData.GetEmpty();
+            var id = node.GetChild("href", "D:");
+            if (id == null || !id.InnerText.Contains(resourceType)) return nodeData;
+
+            nodeData.Id = id.InnerText;
+
+            var propstat = node.GetChild("propstat", "D:");
+            var status = propstat?.GetChild("status", "D:");
+
+            if (status == null || !status.InnerText.Contains("200")) return nodeData;
+
+            var prop = propstat.GetChild("prop", "D:");
+            if (prop == null) return nodeData;
+
+            var body = prop.GetChild(dataNodeName, "D:");
+            nodeData.Body = body?.InnerText;
+
+            return nodeData;
+        }
+
+        struct NodeData
+        {
+            public string Id;
+            public string Body;
+
+            public static NodeData GetEmpty()
+            {
+                return new NodeData
+                {
+                    Id = null,
+                    Body = null
+                };
+            }
+
+            public static bool IsValid(NodeData item)
+            {
+                return !string.IsNullOrEmpty(item.Id);
+            }
+        }
+
+        public IEnumerable<BatchEntry> LinkToEntries(XmlDocument xmlDocument, Dictionary<string, BatchEntry> sourceItems)
+        {
+            var nodes = xmlDocument.GetElementsByTagName("DAV:response");
+
+            var baseTemplate = "/BEGIN:VCALENDAR.*?END:VCALENDAR|/BEGIN:VCARD.*?END:VCARD";
+            return nodes.Cast<XmlElement>()
+                .Select(FromNode)
+                .Where(NodeData.IsValid)
+                .Where(x => sourceItems.ContainsKey(x.Body.FilterBy(baseTemplate)))
+                .Select(x =>
+                {
+                    sourceItems[x.Body.FilterBy(baseTemplate)].Id = x.Id;
+                    return sourceItems[x.Body.FilterBy(baseTemplate)];
+                });
+        }
+    }
+}

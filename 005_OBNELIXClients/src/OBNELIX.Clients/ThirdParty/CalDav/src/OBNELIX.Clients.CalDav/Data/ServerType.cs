@@ -1,0 +1,8 @@
+namespace OBNELIX.Clients.CalDav.Data
+{
+    public enum ServerType
+    {
+        CalDav,
+        CardDav
+    }
+}

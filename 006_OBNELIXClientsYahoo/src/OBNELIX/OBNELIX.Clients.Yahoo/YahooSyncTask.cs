@@ -1,0 +1,8 @@
+using OBNELIX.Clients.CalDav;
+
+namespace OBNELIX.Clients.Yahoo
+{
+	public class YahooSyncTask : DavSyncTask
+	{
+	}
+}
