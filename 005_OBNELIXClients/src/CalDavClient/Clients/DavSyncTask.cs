@@ -135,7 +135,7 @@ namespace OBNELIX.Clients.CalDav
             catch (Exception ex)
             {
                 CreationException = ex;
-                Log.ErrorException($"FAILED to CAST CalDav Task's data. ProviderId: {ProviderId ?? "NULL"}", ex, ExtraErrorsLogger.ExtraErrorInfoCreator.GetExtraErrorInfo(GetType().Name, ex, ExtraErrorsLogger.ExtraErrorKeyword.TaskCreation));
+                Log.ErrorException($"FAILED to CAST CalDav Task's data. ProviderId: {ProviderId ?? "NULL"}", ex, Logging.ExtraErrorsLogger.ExtraErrorInfoCreator.GetExtraErrorInfo(GetType().Name, ex, Logging.ExtraErrorsLogger.ExtraErrorKeyword.TaskCreation));
                 Log.Trace(new AbstractLogMessageGenerator(() => GetDescriptor(FTLogLevel.Full)));
             }
         }

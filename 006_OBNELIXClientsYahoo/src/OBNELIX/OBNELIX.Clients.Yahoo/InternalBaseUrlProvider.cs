@@ -21,7 +21,7 @@ namespace OBNELIX.Clients.Yahoo
 					{
 						new CalDavBaseUrl
 						{
-							BaseUrl = "https://caldav.calendar.yahoo.com/dav/",
+							BaseUrl = Environment.GetEnvironmentVariable("OBNELIX_YAHOO_URL") ?? "https://caldav.calendar.yahoo.com/dav/",
 							ServerType = ServerType.PerUser,
 							ExtractUserPrincipalFirst = true
 						}

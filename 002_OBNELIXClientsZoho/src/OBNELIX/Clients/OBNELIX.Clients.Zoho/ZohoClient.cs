@@ -30,19 +30,21 @@ namespace OBNELIX.Clients.Zoho
                     return new List<CalDavBaseUrl>();
                 case FolderType.Calendar:
                 case FolderType.Tasks:
+                    if (Environment.GetEnvironmentVariable("OBNELIX_ZOHO_URL") is string url)
+                        return new List<CalDavBaseUrl> { new CalDavBaseUrl { BaseUrl = url, ExtractUserPrincipalFirst = true, ServerType = ServerType.CalDav } };
                     return new List<CalDavBaseUrl>
                     {
                         new CalDavBaseUrl
                         {
                             BaseUrl = "https://calendar.zoho.eu/",
                             ExtractUserPrincipalFirst = true,
-                            ServerType = ServerType.CalDAV
+                            ServerType = ServerType.CalDav
                         },
                         new CalDavBaseUrl
                         {
                             BaseUrl = "https://calendar.zoho.com/",
                             ExtractUserPrincipalFirst = true,
-                            ServerType = ServerType.CalDAV
+                            ServerType = ServerType.CalDav
                         }
                     };
                 default:

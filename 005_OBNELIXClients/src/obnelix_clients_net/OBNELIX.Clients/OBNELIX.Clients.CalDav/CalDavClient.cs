@@ -98,8 +98,7 @@ namespace OBNELIX.Clients.CalDav
 
             try
             {
-                var fullUrl = string.Format("{0}{1}{2}", davServer.Url.BaseUrl, davServer.Url.UserPrincipal,
-                    string.Format(davServer.ServerType == ServerType.Caldav ? "/calendars/{0}/" : "/carddavhome/card/{0}.vcf", folder.PrimaryId));
+                var fullUrl = davServer.Url.BaseUrl + MakeFolderPath(folder.PrimaryId);
 
                 var description = string.Format("Delete folder [{0}]", folder.PrimaryId);
                 var webResponse = davServer.Requests.ExecuteWebRequest(fullUrl, DavMethods.DELETE, string.Empty, Encoding.UTF8, true, null, description);
@@ -119,7 +118,7 @@ namespace OBNELIX.Clients.CalDav
         {
             try
             {
-                var fullUrl = davServer.Url.BaseUrl + (davServer.ServerType == ServerType.Caldav
+                var fullUrl = davServer.Url.BaseUrl + (davServer.ServerType == ServerType.CalDav
                         ? providerId
                         : davServer.Url.UserPrincipal + "/carddavhome/card/" + providerId + ".vcf");
 
@@ -161,7 +160,7 @@ namespace OBNELIX.Clients.CalDav
 
         public override SyncItem PrepareEmptyItem()
         {
-            return ItemType == ItemType.Event ? (DavSyncItem)new DavSyncEvent() : new DavSyncTask();
+            return ItemType == ItemType.Event ? (SyncItem)new DavSyncEvent() : new DavSyncTask();
         }
 
         public SyncItem UpdateItem(string providerId, SyncItem sourceItem, List<FolderInfo> folders, out MissingDataOptions options)
@@ -368,7 +367,7 @@ namespace OBNELIX.Clients.CalDav
                 if (string.IsNullOrEmpty(url)) url = FormatRootCollectionPath();
 
                 var outlookCalendar = davServer.Requests.GetWebResponseXml(url, DavMethods.PROPFIND,
-                    "application/xml; charset='UTF-8'", Encoding.UTF8, null, body, description, followRedirect: true);
+                    "application/xml; charset='UTF-8'", Encoding.UTF8, null, body, description);
 
                 if (outlookCalendar == null && url.Equals(FormatRootCollectionPath()) && !url.Equals(davServer.Url.WorkingUrl))
                 {
@@ -581,7 +580,7 @@ namespace OBNELIX.Clients.CalDav
             var urlToActivate = string.IsNullOrEmpty(url) ? davServer.Url.BaseUrl + MakeFolderPath(folder.PrimaryId) : url;
 
             var xmlDocument = davServer.Requests.GetWebResponseXml(urlToActivate, DavMethods.REPORT,
-                              "application/xml; charset='UTF-8'", Encoding.UTF8, null, body, description, followRedirect: true, xmlOnly: false);
+                              "application/xml; charset='UTF-8'", Encoding.UTF8, null, body, description);
 
             if(xmlDocument == null && urlToActivate.Equals(davServer.Url.BaseUrl + MakeFolderPath(folder.PrimaryId)))
             {
@@ -657,7 +656,7 @@ namespace OBNELIX.Clients.CalDav
                     var description = string.Format("Creation of Event {0}", itemAddress);
 
                     body = body.ReplaceUTCStart().ReplaceUTCEnd().FixDTStamp();
-                    Func<string, HttpWebRequest> requestBuilder = b => davServer.Requests.FormatforPutWebRequest(fullUrl, DavMethods.PUT, "text/calendar", Encoding.UTF8, false, b, authorize: true);
+                    Func<string, HttpWebRequest> requestBuilder = b => davServer.Requests.FormatforPutWebRequest(fullUrl, DavMethods.PUT, "text/calendar", Encoding.UTF8, false, b, false, false);
                     var req = requestBuilder(body);
 
                     var res = RequestExecutionManager.ExecuteRequestSafellyPlus(() =>
@@ -836,7 +835,7 @@ namespace OBNELIX.Clients.CalDav
                 var description = string.Format("{0} of Task {1}", isUpdate ? "Update" : "Creation", uid);
                 Func<string, HttpWebRequest> requestBuilder = b =>
                 {
-                    var bh = davServer.Requests.FormatHeaders(DavMethods.PUT, b, isUpdate, authorize: false);
+                    var bh = davServer.Requests.FormatHeaders(DavMethods.PUT, b, isUpdate, false, true);
                     return davServer.Requests.FormatWebRequest(fullUrl, DavMethods.PUT, "text/calendar", Encoding.UTF8, b, bh);
                 };
                 var req = requestBuilder(body);
@@ -1060,7 +1059,7 @@ namespace OBNELIX.Clients.CalDav
 
                     Func<string, HttpWebRequest> requestBuilder = b =>
                     {
-                        var bh = davServer.Requests.FormatHeaders(DavMethods.PUT, b, true, authorize: false);
+                        var bh = davServer.Requests.FormatHeaders(DavMethods.PUT, b, true, false, true);
                         return davServer.Requests.FormatWebRequest(fullUrl2, DavMethods.PUT, "text/calendar", Encoding.UTF8, b, bh);
                     };
                     var req = requestBuilder(body);

@@ -131,7 +131,7 @@ namespace OBNELIX.Clients.CalDav.Helpers
             {
                 string dest = string.IsNullOrEmpty(body) ? null : body[0] == '/' ? body : "/" + body;
                 if (dest != null)
-                    headers.Add("Destination", dest);
+                    request.Headers.Add("Destination", dest);
 
                 body = null;
             }

@@ -60,17 +60,17 @@ namespace OBNELIX.Clients.CalDav.Helpers
 
         public IEnumerable<BatchEntry> LinkToEntries(XmlDocument xmlDocument, Dictionary<string, BatchEntry> sourceItems)
         {
-            var nodes = xmlDocument.GetElementsByTagName("DAV:response");
+            var nodes = xmlDocument.GetElementsByTagName("response", "DAV:");
 
             var baseTemplate = "/BEGIN:VCALENDAR.*?END:VCALENDAR|/BEGIN:VCARD.*?END:VCARD";
             return nodes.Cast<XmlElement>()
                 .Select(FromNode)
                 .Where(NodeData.IsValid)
-                .Where(x => sourceItems.ContainsKey(x.Body.FilterBy(baseTemplate)))
+                .Where(x => sourceItems.ContainsKey(x.Id.FilterBy(baseTemplate)))
                 .Select(x =>
                 {
-                    sourceItems[x.Body.FilterBy(baseTemplate)].Id = x.Id;
-                    return sourceItems[x.Body.FilterBy(baseTemplate)];
+                    sourceItems[x.Id.FilterBy(baseTemplate)].ItemBody = x.Body;
+                    return sourceItems[x.Id.FilterBy(baseTemplate)];
                 });
         }
     }

@@ -3,6 +3,8 @@ namespace OBNELIX.Clients.CalDav.Data
     public enum ServerType
     {
         CalDav,
-        CardDav
+        CardDav,
+        PerUser,
+        Other
     }
 }

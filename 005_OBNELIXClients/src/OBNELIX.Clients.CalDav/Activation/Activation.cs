@@ -1,0 +1,7 @@
+namespace OBNELIX.Clients.CalDav.Activation
+{
+}
+
+namespace OBNELIX.Clients.CalDav.Activation.ConnectionFactories
+{
+}

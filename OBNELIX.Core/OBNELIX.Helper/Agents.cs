@@ -1,0 +1,7 @@
+namespace OBNELIX.Helper.Agents
+{
+    public interface IPersistentTokenStore
+    {
+        void SetToken(string folderId, string token);
+    }
+}
