@@ -76,9 +76,25 @@ namespace DDay.iCal.Serialization.iCalendar
         public override string SerializeToString(object obj)
         {
             var component = ((CalendarComponent)obj).Inner;
+            var context = new NS.SerializationContext();
+            context.SetService(new TextSerializerFactory());
             return component is Ical.Net.Calendar calendar
-                ? new NS.CalendarSerializer().SerializeToString(calendar)
-                : new NS.ComponentSerializer().SerializeToString(component);
+                ? new NS.CalendarSerializer(context).SerializeToString(calendar)
+                : new NS.ComponentSerializer(context).SerializeToString(component);
+        }
+
+        // DDay left backslashes in text to its callers (iCalendarSerializerEx doubles them); Ical.Net would escape them too.
+        private class TextSerializerFactory : NS.SerializerFactory
+        {
+            public override NS.ISerializer Build(System.Type objectType, NS.SerializationContext ctx)
+                => objectType == typeof(string) ? new TextSerializer(ctx) : base.Build(objectType, ctx);
+        }
+
+        private class TextSerializer : NS.DataTypes.StringSerializer
+        {
+            public TextSerializer(NS.SerializationContext ctx) : base(ctx) { }
+
+            protected override string Escape(string value) => value?.Replace(";", "\\;").Replace(",", "\\,").Replace("\r\n", "\\n").Replace("\n", "\\n");
         }
     }
 

@@ -1,0 +1,93 @@
+using System;
+using System.Net;
+using OBNELIX.ClientFactory;
+using OBNELIX.Clients;
+using OBNELIX.Clients.CalDav;
+using OBNELIX.Clients.Yahoo;
+using OBNELIX.Clients.Zoho;
+using OBNELIX.Model.SyncItems;
+using OBNELIX.Providers.Base;
+using OBNELIX.Providers.CalDav;
+using OBNELIX.Providers.Yahoo;
+using OBNELIX.Providers.Zoho;
+using Xunit;
+
+namespace OBNELIX.Tests
+{
+    [Collection("CalDAV server")]
+    public class ProviderTests : IDisposable
+    {
+        private readonly CalDavServerFixture server;
+        private readonly string zohoUrl = Environment.GetEnvironmentVariable("OBNELIX_ZOHO_URL");
+        private readonly string yahooUrl = Environment.GetEnvironmentVariable("OBNELIX_YAHOO_URL");
+
+        public ProviderTests(CalDavServerFixture server)
+        {
+            this.server = server;
+            Environment.SetEnvironmentVariable("OBNELIX_ZOHO_URL", server.Url);
+            Environment.SetEnvironmentVariable("OBNELIX_YAHOO_URL", server.Url);
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("OBNELIX_ZOHO_URL", zohoUrl);
+            Environment.SetEnvironmentVariable("OBNELIX_YAHOO_URL", yahooUrl);
+        }
+
+        // Makes a calendar holding only the given component (VEVENT or VTODO) and returns its id.
+        public static string MakeCalendar(CalDavServerFixture server, string component)
+        {
+            var id = Guid.NewGuid().ToString("N");
+            var body = "<C:mkcalendar xmlns:D=\"DAV:\" xmlns:C=\"urn:ietf:params:xml:ns:caldav\"><D:set><D:prop><D:displayname>" + id +
+                "</D:displayname><C:supported-calendar-component-set><C:comp name=\"" + component +
+                "\"/></C:supported-calendar-component-set></D:prop></D:set></C:mkcalendar>";
+            Assert.Equal(HttpStatusCode.Created, server.Send("MKCALENDAR", CalDavServerFixture.User + "/" + id + "/", body, "application/xml"));
+            return id;
+        }
+
+        private ProviderDescription Describe(SyncSystem system) => new ProviderDescription
+        {
+            MetastoreId = Guid.NewGuid(),
+            ReplicaDescription = system + " account",
+            SyncAccount = new SyncAccount { SyncSystem = system, UserName = CalDavServerFixture.User, Password = CalDavServerFixture.Password, Url = server.Url },
+        };
+
+        private static BaseClient ClientOf(string provider, ProviderDescription description, ClientCollection collection) => provider switch
+        {
+            "CalDavEvent" => new CalDavEventProvider(description, collection).Client,
+            "CalDavTasks" => new CalDavTasksProvider(description, collection).Client,
+            "YahooEvent" => new YahooEventProvider(description, collection).Client,
+            "YahooTasks" => new YahooTasksProvider(description, collection).Client,
+            _ => new ZohoEventProvider(description, collection).Client,
+        };
+
+        [Theory]
+        [InlineData("CalDavEvent", SyncSystem.CalDav, typeof(CalDavClient), "VEVENT")]
+        [InlineData("CalDavTasks", SyncSystem.CalDav, typeof(CalDavClient), "VTODO")]
+        [InlineData("YahooEvent", SyncSystem.Yahoo, typeof(YahooClient), "VEVENT")]
+        [InlineData("YahooTasks", SyncSystem.Yahoo, typeof(YahooClient), "VTODO")]
+        [InlineData("ZohoEvent", SyncSystem.Zoho, typeof(ZohoClient), "VEVENT")]
+        public void ProviderGetsLoggedOnClientOfItsAccount(string provider, SyncSystem system, Type clientType, string component)
+        {
+            var own = MakeCalendar(server, component);
+            var other = MakeCalendar(server, component == "VTODO" ? "VEVENT" : "VTODO");
+            var client = ClientOf(provider, Describe(system), new ClientCollection());
+            Assert.IsType(clientType, client);
+            Assert.Equal(CalDavServerFixture.User, ((CalDavClient)client).ClientId);
+            Assert.Contains(client.FolderCache, f => f.PrimaryId == own);
+            Assert.DoesNotContain(client.FolderCache, f => f.PrimaryId == other);
+        }
+
+        [Fact]
+        public void CollectionReusesClientOfSameAccountAndKind()
+        {
+            var collection = new ClientCollection();
+            var description = Describe(SyncSystem.Yahoo);
+            var events = ClientOf("YahooEvent", description, collection);
+            Assert.Same(events, ClientOf("YahooEvent", Describe(SyncSystem.Yahoo), collection));
+            var tasks = ClientOf("YahooTasks", description, collection);
+            Assert.NotSame(events, tasks);
+            Assert.NotSame(events, ClientOf("CalDavEvent", Describe(SyncSystem.CalDav), collection));
+        }
+    }
+}

@@ -1,0 +1,92 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using OBNELIX.Clients;
+using OBNELIX.Clients.CalDav;
+using OBNELIX.Clients.CalDav.Interface;
+using OBNELIX.Clients.Yahoo;
+using OBNELIX.Clients.Zoho;
+using OBNELIX.Model.SyncItems;
+using Xunit;
+
+namespace OBNELIX.Tests
+{
+    [Collection("CalDAV server")]
+    public class ZohoYahooClientTests : IDisposable
+    {
+        private const string User = CalDavServerFixture.User, Password = CalDavServerFixture.Password;
+        private readonly CalDavServerFixture server;
+        private readonly string zohoUrl = Environment.GetEnvironmentVariable("OBNELIX_ZOHO_URL");
+        private readonly string yahooUrl = Environment.GetEnvironmentVariable("OBNELIX_YAHOO_URL");
+
+        public ZohoYahooClientTests(CalDavServerFixture server)
+        {
+            this.server = server;
+            Environment.SetEnvironmentVariable("OBNELIX_ZOHO_URL", server.Url);
+            Environment.SetEnvironmentVariable("OBNELIX_YAHOO_URL", server.Url);
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("OBNELIX_ZOHO_URL", zohoUrl);
+            Environment.SetEnvironmentVariable("OBNELIX_YAHOO_URL", yahooUrl);
+        }
+
+        [Fact]
+        public void ZohoClientListsCalendarsAndFetchesCreatedEvent()
+        {
+            var calendar = ProviderTests.MakeCalendar(server, "VEVENT");
+            var client = new ZohoClient(User, Password, FolderType.Calendar, null, new RequestExecutionManagerSettings());
+            Assert.Equal(User, client.ClientId);
+            var folder = client.FetchFolders().Single(f => f.PrimaryId == calendar);
+            var start = DateTime.UtcNow.Date.AddDays(1).AddHours(9);
+            var source = new FTEvent();
+            source.Subject.FieldValue = "Zoho review";
+            source.EventOccurrenceType.FieldValue = OccurrenceType.Single;
+            source.StartDateTime.FieldValue = start;
+            source.EndDateTime.FieldValue = start.AddHours(1);
+            Assert.NotNull(client.AddItemFromProvider(source, folder, 0));
+
+            var fetched = (FTEvent)client.FetchItems(new List<FolderInfo> { folder }, null).Single();
+            Assert.Equal("Zoho review", fetched.Subject.FieldValue);
+            Assert.Equal(start, fetched.StartDateTime.FieldValue.ToUniversalTime());
+            Assert.Equal(SyncSystem.Zoho, fetched.OriginalSystem);
+        }
+
+        [Fact]
+        public void YahooClientsListCalendarsAndTaskListsAndFetchCreatedTask()
+        {
+            var calendar = ProviderTests.MakeCalendar(server, "VEVENT");
+            var taskList = ProviderTests.MakeCalendar(server, "VTODO");
+            var events = new YahooClient(User, Password, FolderType.Calendar, null, new RequestExecutionManagerSettings());
+            var tasks = new YahooClient(User, Password, FolderType.Tasks, null, new RequestExecutionManagerSettings());
+            Assert.Contains(events.FetchFolders(), f => f.PrimaryId == calendar);
+            Assert.DoesNotContain(events.FetchFolders(), f => f.PrimaryId == taskList);
+            var folder = tasks.FetchFolders().Single(f => f.PrimaryId == taskList);
+            Assert.DoesNotContain(tasks.FolderCache, f => f.PrimaryId == calendar);
+            var source = new FTTask();
+            source.Subject.FieldValue = "Yahoo errand";
+            Assert.NotNull(tasks.AddItemFromProvider(source, folder, 0));
+
+            var fetched = tasks.FetchItems(new List<FolderInfo> { folder }, null).Single();
+            Assert.Equal("Yahoo errand", fetched.Subject.FieldValue);
+        }
+
+        [Fact]
+        public void BaseUrlProvidersNameTheServicesAddresses()
+        {
+            Environment.SetEnvironmentVariable("OBNELIX_ZOHO_URL", null);
+            Environment.SetEnvironmentVariable("OBNELIX_YAHOO_URL", null);
+            IBaseUrlProvider zoho = new OBNELIX.Clients.Zoho.InternalBaseUrlProvider(), yahoo = new OBNELIX.Clients.Yahoo.InternalBaseUrlProvider();
+            foreach (var type in new[] { FolderType.Calendar, FolderType.Tasks })
+            {
+                Assert.Equal(new[] { "https://calendar.zoho.eu/", "https://calendar.zoho.com/" }, zoho.GetBaseUrlsByType(type).Select(u => u.BaseUrl));
+                Assert.Equal("https://caldav.calendar.yahoo.com/dav/", yahoo.GetBaseUrlsByType(type).Single().BaseUrl);
+            }
+            Assert.Empty(zoho.GetBaseUrlsByType(FolderType.Contacts));
+            Assert.Equal("https://carddav.address.yahoo.com/dav/", yahoo.GetBaseUrlsByType(FolderType.Contacts).Single().BaseUrl);
+            Assert.Throws<ArgumentOutOfRangeException>(() => zoho.GetBaseUrlsByType((FolderType)9));
+            Assert.Throws<ArgumentOutOfRangeException>(() => yahoo.GetBaseUrlsByType((FolderType)9));
+        }
+    }
+}
