@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using OBNELIX.Clients;
 using OBNELIX.Clients.CalDav;
 using OBNELIX.Model.SyncItems;
 using Xunit;
@@ -19,24 +17,16 @@ namespace OBNELIX.Tests
             this.server = server;
         }
 
-        private CalDavClient NewClient(FolderType type, string password = CalDavServerFixture.Password)
-        {
-            return new CalDavClient(CalDavServerFixture.User, password, server.Url, type, new List<FolderInfo>(), new RequestExecutionManagerSettings());
-        }
-
         private void MakeCalendar(string id, string name, string component)
         {
-            var body = "<C:mkcalendar xmlns:D=\"DAV:\" xmlns:C=\"urn:ietf:params:xml:ns:caldav\"><D:set><D:prop>"
-                + $"<D:displayname>{name}</D:displayname><C:supported-calendar-component-set><C:comp name=\"{component}\"/>"
-                + "</C:supported-calendar-component-set></D:prop></D:set></C:mkcalendar>";
-            var status = server.Send("MKCALENDAR", $"{CalDavServerFixture.User}/{id}/", body, "application/xml");
+            var status = server.MakeCalendar(id, name, component);
             Assert.True(status == HttpStatusCode.Created || id is "home" or "tasks", $"MKCALENDAR {id}: {status}");
         }
 
         [Fact]
         public void LogOnDiscoversPrincipalAndOptionsAndRefusesWrongPassword()
         {
-            var client = NewClient(FolderType.Calendar);
+            var client = server.NewClient(FolderType.Calendar);
 
             Assert.True(client.IsConnected);
             Assert.Equal(CalDavServerFixture.User, client.ClientId);
@@ -45,7 +35,7 @@ namespace OBNELIX.Tests
             Assert.Contains("MKCALENDAR", options);
             Assert.True(client.IsFolderCreationSupported);
             // the 401 answer reaches CompleteUrl as an unreadable body, which it reports as a failed log-on
-            var refused = Assert.Throws<Exception>(() => NewClient(FolderType.Calendar, "wrong"));
+            var refused = Assert.Throws<Exception>(() => server.NewClient(FolderType.Calendar, "wrong"));
             Assert.StartsWith("Logon failed in CompleteUrl()", refused.Message);
         }
 
@@ -59,8 +49,8 @@ namespace OBNELIX.Tests
             MakeCalendar(calendar, "Calendar " + calendar, "VEVENT");
             MakeCalendar(taskList, "Tasks " + taskList, "VTODO");
 
-            var events = NewClient(FolderType.Calendar).FolderCache;
-            var tasks = NewClient(FolderType.Tasks).FolderCache;
+            var events = server.NewClient(FolderType.Calendar).FolderCache;
+            var tasks = server.NewClient(FolderType.Tasks).FolderCache;
 
             var found = events.Single(x => x.PrimaryId == calendar);
             Assert.Equal("Calendar " + calendar, found.DisplayName);
@@ -77,19 +67,19 @@ namespace OBNELIX.Tests
         [Fact]
         public void CalendarIsCreatedRenamedAndDeleted()
         {
-            var client = NewClient(FolderType.Calendar);
+            var client = server.NewClient(FolderType.Calendar);
             var name = "Created " + Guid.NewGuid();
 
             var created = client.CreateFolder(new FolderInfo(FolderType.Calendar, name, null, null, null, false, false, AccessRights.Owner, null));
-            Assert.Equal(name, NewClient(FolderType.Calendar).FolderCache.Single(x => x.PrimaryId == created.PrimaryId).DisplayName);
+            Assert.Equal(name, server.NewClient(FolderType.Calendar).FolderCache.Single(x => x.PrimaryId == created.PrimaryId).DisplayName);
 
             var renamed = client.UpdateFolder(created, new FolderInfo(FolderType.Calendar, name + " renamed", null, null, null, false, false, AccessRights.Owner, null));
             Assert.Equal(name + " renamed", renamed.DisplayName);
-            Assert.Equal(name + " renamed", NewClient(FolderType.Calendar).FolderCache.Single(x => x.PrimaryId == created.PrimaryId).DisplayName);
+            Assert.Equal(name + " renamed", server.NewClient(FolderType.Calendar).FolderCache.Single(x => x.PrimaryId == created.PrimaryId).DisplayName);
 
             Assert.True(client.DeleteFolder(created));
             Assert.DoesNotContain(client.FetchFolders(), x => x.PrimaryId == created.PrimaryId);
-            Assert.DoesNotContain(NewClient(FolderType.Calendar).FolderCache, x => x.PrimaryId == created.PrimaryId);
+            Assert.DoesNotContain(server.NewClient(FolderType.Calendar).FolderCache, x => x.PrimaryId == created.PrimaryId);
         }
     }
 }

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Http;
-using System.Text;
 using DDay.iCal;
 using FT.Logging;
 using OBNELIX.Clients;
@@ -36,32 +34,16 @@ namespace OBNELIX.Tests
                 : "BEGIN:VEVENT\r\nDTSTAMP:20240101T000000Z\r\n" + x + "END:VEVENT\r\n")) + "END:VCALENDAR\r\n";
         }
 
-        private CalDavClient NewClient()
-        {
-            return new CalDavClient(CalDavServerFixture.User, CalDavServerFixture.Password, server.Url, FolderType.Calendar, new List<FolderInfo>(),
-                new RequestExecutionManagerSettings());
-        }
-
         private FolderInfo NewCalendar(CalDavClient client)
         {
             var id = Guid.NewGuid().ToString();
-            var body = "<C:mkcalendar xmlns:D='DAV:' xmlns:C='urn:ietf:params:xml:ns:caldav'><D:set><D:prop><D:displayname>" + id
-                + "</D:displayname><C:supported-calendar-component-set><C:comp name='VEVENT'/></C:supported-calendar-component-set></D:prop></D:set></C:mkcalendar>";
-            Assert.Equal(HttpStatusCode.Created, server.Send("MKCALENDAR", $"calendaruser/{id}/", body, "application/xml"));
+            Assert.Equal(HttpStatusCode.Created, server.MakeCalendar(id, id, "VEVENT"));
             return client.FetchFolders().Single(x => x.PrimaryId == id && x.DisplayName == id);
         }
 
         private void Put(FolderInfo folder, string name, string ics)
         {
             Assert.Equal(HttpStatusCode.Created, server.Send("PUT", $"calendaruser/{folder.PrimaryId}/{name}.ics", ics));
-        }
-
-        private string Get(string path)
-        {
-            using var http = new HttpClient();
-            http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic",
-                Convert.ToBase64String(Encoding.UTF8.GetBytes(CalDavServerFixture.User + ":" + CalDavServerFixture.Password)));
-            return http.GetStringAsync(server.Url + path).Result.Replace("\r\n ", "");
         }
 
         private static List<FTEvent> Fetch(CalDavClient client, FolderInfo folder)
@@ -85,7 +67,7 @@ namespace OBNELIX.Tests
         [Fact]
         public void FetchItemsReadsTimedAllDayAndRecurringEvents()
         {
-            var client = NewClient();
+            var client = server.NewClient(FolderType.Calendar);
             var folder = NewCalendar(client);
             Put(folder, "timed", Calendar(Berlin, "UID:timed\r\nDTSTART;TZID=Europe/Berlin:20240610T100000\r\nDTEND;TZID=Europe/Berlin:20240610T113000\r\n"
                 + "SUMMARY:Timed\r\nDESCRIPTION:Some notes\r\nLOCATION:Room 1\r\nORGANIZER;CN=Boss:mailto:boss@example.com\r\n"
@@ -130,7 +112,7 @@ namespace OBNELIX.Tests
             [Fact]
         public void AddItemFromProviderStoresTheEventAndKeepsWhatCalDavCannotStore()
         {
-            var client = NewClient();
+            var client = server.NewClient(FolderType.Calendar);
             var folder = NewCalendar(client);
             var source = NewEvent(folder, "Created");
             source.Categories.FieldValue = new List<string> { "Red", "Blue" };
@@ -156,7 +138,7 @@ namespace OBNELIX.Tests
         [Fact]
         public void UpdateItemFromProviderWritesChangesOccurrencesAndFolderMoves()
         {
-            var client = NewClient();
+            var client = server.NewClient(FolderType.Calendar);
             var folder = NewCalendar(client);
             var other = NewCalendar(client);
             Put(folder, "weekly", Calendar("UID:weekly\r\nDTSTART:20240603T090000Z\r\nDTEND:20240603T100000Z\r\nRRULE:FREQ=WEEKLY;COUNT=5\r\n"
@@ -168,7 +150,7 @@ namespace OBNELIX.Tests
             changed.Notes.FieldValue = new FTNotes("New notes");
             var updated = (FTEvent)client.UpdateItemFromProvider(master.ProviderId, changed, folder, 0);
             Assert.Equal(("Renamed", "New notes"), (updated.Subject.FieldValue, updated.Notes.FieldValue.AsPlainText));
-            var text = Get($"calendaruser/{folder.PrimaryId}/weekly.ics");
+            var text = server.Get($"calendaruser/{folder.PrimaryId}/weekly.ics").Replace("\r\n ", "");
             Assert.Contains("SEQUENCE:1\r\n", text);
             Assert.DoesNotContain("LAST-MODIFIED:20240101T000000Z", text);
             Assert.Throws<ItemNotFoundException>(() => client.UpdateItemFromProvider(master.ProviderId.Replace("weekly", "missing"), changed, folder, 0));
@@ -199,7 +181,7 @@ namespace OBNELIX.Tests
         [Fact]
         public void DeleteItemRemovesTheEventAndAcceptsOneAlreadyGone()
         {
-            var client = NewClient();
+            var client = server.NewClient(FolderType.Calendar);
             var folder = NewCalendar(client);
             Put(folder, "gone", Calendar("UID:gone\r\nDTSTART:20240603T090000Z\r\nDTEND:20240603T100000Z\r\nSUMMARY:Gone\r\n"));
             var item = Fetch(client, folder).Single();
@@ -212,7 +194,7 @@ namespace OBNELIX.Tests
         [Fact]
         public void BatchRunsInsertUpdateDeleteAndSelect()
         {
-            var client = NewClient();
+            var client = server.NewClient(FolderType.Calendar);
             var folder = NewCalendar(client);
             var uid = Guid.NewGuid().ToString();
             Put(folder, uid, Calendar($"UID:{uid}\r\nDTSTART:20240603T090000Z\r\nDTEND:20240603T100000Z\r\nSUMMARY:A\r\n"));
@@ -261,7 +243,7 @@ namespace OBNELIX.Tests
         [Fact]
         public void BackupPropertiesRoundTripOrganizerAndAttendees()
         {
-            var client = NewClient();
+            var client = server.NewClient(FolderType.Calendar);
             var folder = NewCalendar(client);
             Put(folder, "meeting", Calendar("UID:meeting\r\nDTSTART:20240603T090000Z\r\nDTEND:20240603T100000Z\r\nSUMMARY:Meeting\r\n"
                 + "ORGANIZER;CN=Boss:mailto:boss@example.com\r\nATTENDEE;CN=Ann;ROLE=REQ-PARTICIPANT;PARTSTAT=ACCEPTED:mailto:ann@example.com\r\n"

@@ -1,10 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
+using OBNELIX.Clients;
+using OBNELIX.Clients.CalDav;
+using OBNELIX.Model.SyncItems;
 using Xunit;
 
 namespace OBNELIX.Tests
@@ -46,13 +50,35 @@ namespace OBNELIX.Tests
         // Sends a request straight to the server, as another CalDAV client would.
         public HttpStatusCode Send(string method, string path, string body = null, string contentType = "text/calendar")
         {
+            return Request(method, path, body, contentType).StatusCode;
+        }
+
+        public string Get(string path)
+        {
+            return Request("GET", path, null, null).EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result;
+        }
+
+        public HttpStatusCode MakeCalendar(string id, string displayName, string component)
+        {
+            return Send("MKCALENDAR", User + "/" + id + "/", "<C:mkcalendar xmlns:D=\"DAV:\" xmlns:C=\"urn:ietf:params:xml:ns:caldav\"><D:set><D:prop>"
+                + $"<D:displayname>{displayName}</D:displayname><C:supported-calendar-component-set><C:comp name=\"{component}\"/>"
+                + "</C:supported-calendar-component-set></D:prop></D:set></C:mkcalendar>", "application/xml");
+        }
+
+        public CalDavClient NewClient(FolderType type, string password = Password)
+        {
+            return new CalDavClient(User, password, Url, type, new List<FolderInfo>(), new RequestExecutionManagerSettings());
+        }
+
+        private HttpResponseMessage Request(string method, string path, string body, string contentType)
+        {
             using var client = new HttpClient();
             var request = new HttpRequestMessage(new HttpMethod(method), Url + path);
             request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic",
                 Convert.ToBase64String(Encoding.UTF8.GetBytes(User + ":" + Password)));
             if (body != null)
                 request.Content = new StringContent(body, Encoding.UTF8, contentType);
-            return client.Send(request).StatusCode;
+            return client.Send(request);
         }
 
         public void Dispose()

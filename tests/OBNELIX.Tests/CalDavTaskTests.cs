@@ -28,11 +28,8 @@ namespace OBNELIX.Tests
         {
             var id = Guid.NewGuid().ToString();
             path = "calendaruser/" + id + "/";
-            server.Send("MKCALENDAR", path, "<C:mkcalendar xmlns:D='DAV:' xmlns:C='urn:ietf:params:xml:ns:caldav'><D:set><D:prop>"
-                + "<D:displayname>Tasks " + id + "</D:displayname><C:supported-calendar-component-set><C:comp name='VTODO'/>"
-                + "</C:supported-calendar-component-set></D:prop></D:set></C:mkcalendar>", "application/xml");
-            client = new CalDavClient(CalDavServerFixture.User, CalDavServerFixture.Password, server.Url, FolderType.Tasks,
-                new List<FolderInfo>(), new RequestExecutionManagerSettings());
+            server.MakeCalendar(id, "Tasks " + id, "VTODO");
+            client = server.NewClient(FolderType.Tasks);
             folder = client.FetchFolders().Single(x => x.PrimaryId == id);
         }
 

@@ -14,35 +14,41 @@ using Xunit;
 
 namespace OBNELIX.Tests
 {
-    [Collection("CalDAV server")]
-    public class ProviderTests : IDisposable
+    // Points the Zoho and Yahoo clients at the local server while a test runs.
+    public abstract class LocalServiceTests : IDisposable
     {
-        private readonly CalDavServerFixture server;
+        protected readonly CalDavServerFixture server;
         private readonly string zohoUrl = Environment.GetEnvironmentVariable("OBNELIX_ZOHO_URL");
         private readonly string yahooUrl = Environment.GetEnvironmentVariable("OBNELIX_YAHOO_URL");
 
-        public ProviderTests(CalDavServerFixture server)
+        protected LocalServiceTests(CalDavServerFixture server)
         {
             this.server = server;
-            Environment.SetEnvironmentVariable("OBNELIX_ZOHO_URL", server.Url);
-            Environment.SetEnvironmentVariable("OBNELIX_YAHOO_URL", server.Url);
+            SetUrls(server.Url, server.Url);
         }
 
-        public void Dispose()
+        protected static void SetUrls(string zoho, string yahoo)
         {
-            Environment.SetEnvironmentVariable("OBNELIX_ZOHO_URL", zohoUrl);
-            Environment.SetEnvironmentVariable("OBNELIX_YAHOO_URL", yahooUrl);
+            Environment.SetEnvironmentVariable("OBNELIX_ZOHO_URL", zoho);
+            Environment.SetEnvironmentVariable("OBNELIX_YAHOO_URL", yahoo);
         }
+
+        public void Dispose() => SetUrls(zohoUrl, yahooUrl);
 
         // Makes a calendar holding only the given component (VEVENT or VTODO) and returns its id.
-        public static string MakeCalendar(CalDavServerFixture server, string component)
+        protected string MakeCalendar(string component)
         {
             var id = Guid.NewGuid().ToString("N");
-            var body = "<C:mkcalendar xmlns:D=\"DAV:\" xmlns:C=\"urn:ietf:params:xml:ns:caldav\"><D:set><D:prop><D:displayname>" + id +
-                "</D:displayname><C:supported-calendar-component-set><C:comp name=\"" + component +
-                "\"/></C:supported-calendar-component-set></D:prop></D:set></C:mkcalendar>";
-            Assert.Equal(HttpStatusCode.Created, server.Send("MKCALENDAR", CalDavServerFixture.User + "/" + id + "/", body, "application/xml"));
+            Assert.Equal(HttpStatusCode.Created, server.MakeCalendar(id, id, component));
             return id;
+        }
+    }
+
+    [Collection("CalDAV server")]
+    public class ProviderTests : LocalServiceTests
+    {
+        public ProviderTests(CalDavServerFixture server) : base(server)
+        {
         }
 
         private ProviderDescription Describe(SyncSystem system) => new ProviderDescription
@@ -69,8 +75,8 @@ namespace OBNELIX.Tests
         [InlineData("ZohoEvent", SyncSystem.Zoho, typeof(ZohoClient), "VEVENT")]
         public void ProviderGetsLoggedOnClientOfItsAccount(string provider, SyncSystem system, Type clientType, string component)
         {
-            var own = MakeCalendar(server, component);
-            var other = MakeCalendar(server, component == "VTODO" ? "VEVENT" : "VTODO");
+            var own = MakeCalendar(component);
+            var other = MakeCalendar(component == "VTODO" ? "VEVENT" : "VTODO");
             var client = ClientOf(provider, Describe(system), new ClientCollection());
             Assert.IsType(clientType, client);
             Assert.Equal(CalDavServerFixture.User, ((CalDavClient)client).ClientId);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using OBNELIX.Clients;
-using OBNELIX.Clients.CalDav;
 using OBNELIX.Clients.CalDav.Interface;
 using OBNELIX.Clients.Yahoo;
 using OBNELIX.Clients.Zoho;
@@ -12,30 +11,18 @@ using Xunit;
 namespace OBNELIX.Tests
 {
     [Collection("CalDAV server")]
-    public class ZohoYahooClientTests : IDisposable
+    public class ZohoYahooClientTests : LocalServiceTests
     {
         private const string User = CalDavServerFixture.User, Password = CalDavServerFixture.Password;
-        private readonly CalDavServerFixture server;
-        private readonly string zohoUrl = Environment.GetEnvironmentVariable("OBNELIX_ZOHO_URL");
-        private readonly string yahooUrl = Environment.GetEnvironmentVariable("OBNELIX_YAHOO_URL");
 
-        public ZohoYahooClientTests(CalDavServerFixture server)
+        public ZohoYahooClientTests(CalDavServerFixture server) : base(server)
         {
-            this.server = server;
-            Environment.SetEnvironmentVariable("OBNELIX_ZOHO_URL", server.Url);
-            Environment.SetEnvironmentVariable("OBNELIX_YAHOO_URL", server.Url);
-        }
-
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("OBNELIX_ZOHO_URL", zohoUrl);
-            Environment.SetEnvironmentVariable("OBNELIX_YAHOO_URL", yahooUrl);
         }
 
         [Fact]
         public void ZohoClientListsCalendarsAndFetchesCreatedEvent()
         {
-            var calendar = ProviderTests.MakeCalendar(server, "VEVENT");
+            var calendar = MakeCalendar("VEVENT");
             var client = new ZohoClient(User, Password, FolderType.Calendar, null, new RequestExecutionManagerSettings());
             Assert.Equal(User, client.ClientId);
             var folder = client.FetchFolders().Single(f => f.PrimaryId == calendar);
@@ -56,8 +43,8 @@ namespace OBNELIX.Tests
         [Fact]
         public void YahooClientsListCalendarsAndTaskListsAndFetchCreatedTask()
         {
-            var calendar = ProviderTests.MakeCalendar(server, "VEVENT");
-            var taskList = ProviderTests.MakeCalendar(server, "VTODO");
+            var calendar = MakeCalendar("VEVENT");
+            var taskList = MakeCalendar("VTODO");
             var events = new YahooClient(User, Password, FolderType.Calendar, null, new RequestExecutionManagerSettings());
             var tasks = new YahooClient(User, Password, FolderType.Tasks, null, new RequestExecutionManagerSettings());
             Assert.Contains(events.FetchFolders(), f => f.PrimaryId == calendar);
@@ -75,8 +62,7 @@ namespace OBNELIX.Tests
         [Fact]
         public void BaseUrlProvidersNameTheServicesAddresses()
         {
-            Environment.SetEnvironmentVariable("OBNELIX_ZOHO_URL", null);
-            Environment.SetEnvironmentVariable("OBNELIX_YAHOO_URL", null);
+            SetUrls(null, null);
             IBaseUrlProvider zoho = new OBNELIX.Clients.Zoho.InternalBaseUrlProvider(), yahoo = new OBNELIX.Clients.Yahoo.InternalBaseUrlProvider();
             foreach (var type in new[] { FolderType.Calendar, FolderType.Tasks })
             {
