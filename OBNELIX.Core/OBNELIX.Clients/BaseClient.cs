@@ -18,7 +18,7 @@ namespace OBNELIX.Clients
         {
             SyncSystem = syncSystem;
             ItemType = (ItemType)(byte)itemType;
-            AccountDescription = string.Format("{0} ({1})", userName, syncSystem);
+            AccountDescription = userName;
             ClientDescription = string.Format("{0}_{1}_{2}", syncSystem, ItemType, userName);
             Log = new TraceLogger(GetType().Name + " " + AccountDescription);
             if (knownFolders != null && knownFolders.Any())

@@ -25,9 +25,6 @@ namespace OBNELIX.Clients
         public string ItemId { get; set; }
 
         public SyncItem Item { get; set; }
-
-        // the target folders; the item's own folders when not set
-        public List<FolderInfo> Folders { get; set; }
     }
 
     public class SyncItemBatchOperationResult
@@ -90,26 +87,26 @@ namespace OBNELIX.Clients
         private SyncItemBatchOperationResult Run(SyncItemBatchOperation operation)
         {
             var result = new SyncItemBatchOperationResult { Operation = operation.Operation, ItemId = operation.ItemId };
-            var folders = operation.Folders ?? operation.Item?.Folders;
+            var folders = operation.Item?.Folders;
             MissingDataOptions missingData;
             try
             {
                 switch (operation.Operation)
                 {
-                case BatchOperation.Insert:
-                    result.Item = client.AddItem(operation.Item, folders, out missingData);
-                    break;
+                    case BatchOperation.Insert:
+                        result.Item = client.AddItem(operation.Item, folders, out missingData);
+                        break;
 
-                case BatchOperation.Update:
-                    result.Item = client.UpdateItem(operation.ItemId, operation.Item, folders, out missingData);
-                    break;
+                    case BatchOperation.Update:
+                        result.Item = client.UpdateItem(operation.ItemId, operation.Item, folders, out missingData);
+                        break;
 
-                case BatchOperation.Delete:
-                    if (!client.DeleteItem(operation.ItemId, folders?.FirstOrDefault(), false))
-                    {
-                        result.Exception = new Exception(string.Format("Deletion of item [{0}] failed", operation.ItemId));
-                    }
-                    return result;
+                    case BatchOperation.Delete:
+                        if (!client.DeleteItem(operation.ItemId, folders?.FirstOrDefault(), false))
+                        {
+                            result.Exception = new Exception(string.Format("Deletion of item [{0}] failed", operation.ItemId));
+                        }
+                        return result;
                 }
 
                 if (result.Item == null)

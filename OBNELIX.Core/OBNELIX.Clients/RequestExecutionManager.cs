@@ -196,10 +196,15 @@ namespace OBNELIX.Clients
             : base(webException.Message, webException)
         {
             StatusCode = response.StatusCode;
-            using (var reader = new StreamReader(response.GetResponseStream() ?? Stream.Null))
+            // the answer can be read once, and a request that fails again throws the same exception
+            if (!webException.Data.Contains("Body"))
             {
-                Body = reader.ReadToEnd();
+                using (var reader = new StreamReader(response.GetResponseStream() ?? Stream.Null))
+                {
+                    webException.Data["Body"] = reader.ReadToEnd();
+                }
             }
+            Body = (string)webException.Data["Body"];
         }
 
         public HttpStatusCode StatusCode { get; }

@@ -61,9 +61,14 @@ namespace OBNELIX.Model.SyncItems
         }
 
         // Dates of the occurrences of the pattern from start on, in the kind of start. A UTC start recurs on the wall clock of timeZone;
-        // other starts (and all-day events) on their own clock. An unbounded pattern stops after ten years.
+        // other starts (and all-day events) on their own clock. An unbounded pattern stops after ten years; one with parts
+        // that are not expanded gives none.
         public static IEnumerable<DateTime> Occurrences(FTRecurrencePattern pattern, DateTime start, TimeZoneInfo timeZone, bool isAllDay)
         {
+            if (pattern.HasUnexpandedParts)
+            {
+                yield break;
+            }
             var zone = !isAllDay && start.Kind == DateTimeKind.Utc ? timeZone : null;
             var local = zone != null ? TimeZoneInfo.ConvertTimeFromUtc(start, zone) : start;
             var horizon = local.AddYears(pattern.Count.HasValue || pattern.Until.HasValue ? 100 : 10);

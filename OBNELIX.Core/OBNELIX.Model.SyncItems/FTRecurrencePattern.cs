@@ -101,6 +101,9 @@ namespace OBNELIX.Model.SyncItems
 
         internal string WeekStart => otherParts.FirstOrDefault(x => x.Key == "WKST").Value ?? "MO";
 
+        // BYSETPOS, BYYEARDAY, BYWEEKNO and the like are kept as written but not expanded
+        internal bool HasUnexpandedParts => otherParts.Any(x => x.Key != "WKST");
+
         public override string ToString()
         {
             var parts = new List<string> { "FREQ=" + Frequency };

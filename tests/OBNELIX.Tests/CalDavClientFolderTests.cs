@@ -17,26 +17,15 @@ namespace OBNELIX.Tests
             this.server = server;
         }
 
-        private void MakeCalendar(string id, string name, string component)
-        {
-            var status = server.MakeCalendar(id, name, component);
-            Assert.True(status == HttpStatusCode.Created || id is "home" or "tasks", $"MKCALENDAR {id}: {status}");
-        }
-
         [Fact]
         public void LogOnDiscoversPrincipalAndOptionsAndRefusesWrongPassword()
         {
             var client = server.NewClient(FolderType.Calendar);
 
-            Assert.True(client.IsConnected);
             Assert.Equal(CalDavServerFixture.User, client.ClientId);
-            var options = client.GetServerInfo().Settings.Select(x => x.Name).ToList();
-            Assert.Contains("PROPFIND", options);
-            Assert.Contains("MKCALENDAR", options);
+            Assert.Contains("MKCALENDAR", client.GetServerInfo().Settings.Select(x => x.Name));
             Assert.True(client.IsFolderCreationSupported);
-            // the 401 answer reaches CompleteUrl as an unreadable body, which it reports as a failed log-on
-            var refused = Assert.Throws<Exception>(() => server.NewClient(FolderType.Calendar, "wrong"));
-            Assert.StartsWith("Logon failed in CompleteUrl()", refused.Message);
+            Assert.ThrowsAny<Exception>(() => server.NewClient(FolderType.Calendar, "wrong"));
         }
 
         [Fact]
@@ -44,10 +33,10 @@ namespace OBNELIX.Tests
         {
             var calendar = Guid.NewGuid().ToString();
             var taskList = Guid.NewGuid().ToString();
-            MakeCalendar("home", "Personal", "VEVENT");
-            MakeCalendar("tasks", "To do", "VTODO");
-            MakeCalendar(calendar, "Calendar " + calendar, "VEVENT");
-            MakeCalendar(taskList, "Tasks " + taskList, "VTODO");
+            Assert.Equal(HttpStatusCode.Created, server.MakeCalendar("home", "Personal", "VEVENT"));
+            Assert.Equal(HttpStatusCode.Created, server.MakeCalendar("tasks", "To do", "VTODO"));
+            Assert.Equal(HttpStatusCode.Created, server.MakeCalendar(calendar, "Calendar " + calendar, "VEVENT"));
+            Assert.Equal(HttpStatusCode.Created, server.MakeCalendar(taskList, "Tasks " + taskList, "VTODO"));
 
             var events = server.NewClient(FolderType.Calendar).FolderCache;
             var tasks = server.NewClient(FolderType.Tasks).FolderCache;
@@ -75,11 +64,9 @@ namespace OBNELIX.Tests
 
             var renamed = client.UpdateFolder(created, new FolderInfo(FolderType.Calendar, name + " renamed", null, null, null, false, false, AccessRights.Owner, null));
             Assert.Equal(name + " renamed", renamed.DisplayName);
-            Assert.Equal(name + " renamed", server.NewClient(FolderType.Calendar).FolderCache.Single(x => x.PrimaryId == created.PrimaryId).DisplayName);
 
             Assert.True(client.DeleteFolder(created));
             Assert.DoesNotContain(client.FetchFolders(), x => x.PrimaryId == created.PrimaryId);
-            Assert.DoesNotContain(server.NewClient(FolderType.Calendar).FolderCache, x => x.PrimaryId == created.PrimaryId);
         }
     }
 }

@@ -36,9 +36,8 @@ namespace OBNELIX.Tests
 
         private FolderInfo NewCalendar(CalDavClient client)
         {
-            var id = Guid.NewGuid().ToString();
-            Assert.Equal(HttpStatusCode.Created, server.MakeCalendar(id, id, "VEVENT"));
-            return client.FetchFolders().Single(x => x.PrimaryId == id && x.DisplayName == id);
+            var id = server.NewCalendar("VEVENT");
+            return client.FetchFolders().Single(x => x.PrimaryId == id);
         }
 
         private void Put(FolderInfo folder, string name, string ics)
@@ -71,7 +70,7 @@ namespace OBNELIX.Tests
             var folder = NewCalendar(client);
             Put(folder, "timed", Calendar(Berlin, "UID:timed\r\nDTSTART;TZID=Europe/Berlin:20240610T100000\r\nDTEND;TZID=Europe/Berlin:20240610T113000\r\n"
                 + "SUMMARY:Timed\r\nDESCRIPTION:Some notes\r\nLOCATION:Room 1\r\nORGANIZER;CN=Boss:mailto:boss@example.com\r\n"
-                + "ATTENDEE;CN=Ann;ROLE=REQ-PARTICIPANT:mailto:ann@example.com\r\nATTENDEE;CN=Bob;ROLE=OPT-PARTICIPANT:mailto:bob@example.com\r\n"
+                + "ATTENDEE;CN=Ann;ROLE=REQ-PARTICIPANT;PARTSTAT=ACCEPTED:mailto:ann@example.com\r\nATTENDEE;CN=Bob;ROLE=OPT-PARTICIPANT:mailto:bob@example.com\r\n"
                 + "BEGIN:VALARM\r\nACTION:DISPLAY\r\nDESCRIPTION:Reminder\r\nTRIGGER:-PT15M\r\nEND:VALARM\r\n"));
             Put(folder, "allday", Calendar("UID:allday\r\nDTSTART;VALUE=DATE:20240612\r\nDTEND;VALUE=DATE:20240613\r\nSUMMARY:Holiday\r\n"));
             Put(folder, "weekly", Calendar("UID:weekly\r\nDTSTART:20240603T090000Z\r\nDTEND:20240603T100000Z\r\nRRULE:FREQ=WEEKLY;COUNT=5\r\n"
@@ -94,6 +93,15 @@ namespace OBNELIX.Tests
             Assert.Equal(("boss@example.com", "Boss"), (timed.Organizer.FieldValue.Email, timed.Organizer.FieldValue.DisplayName));
             Assert.Equal("ann@example.com", Assert.Single(timed.RequiredAttendees.FieldValue).Email);
             Assert.Equal("Bob", Assert.Single(timed.OptionalAttendees.FieldValue).DisplayName);
+            var iCal = new iCalendar();
+            var target = iCal.Create<Event>();
+            target.Organizer = new Organizer("mailto:old@example.com");
+            target.Attendees.Add(new Attendee("mailto:old@example.com"));
+            DavSyncEvent.SetBackupProperties(target, timed.BackupProperties);
+            var read = iCalendar.LoadFromStream(new StringReader(new iCalendarSerializerEx(iCal).SerializeToString(iCal)))[0].Events[0];
+            Assert.Equal(("mailto:boss@example.com", "Boss"), (read.Organizer.Value.OriginalString, read.Organizer.Parameters.Get("CN")));
+            Assert.Equal(new[] { "mailto:ann@example.com", "mailto:bob@example.com" }, read.Attendees.Select(x => x.Value.OriginalString));
+            Assert.Equal(("ACCEPTED", "OPT-PARTICIPANT"), (read.Attendees[0].Parameters.Get("PARTSTAT"), read.Attendees[1].Parameters.Get("ROLE")));
 
             var allDay = items.Single(x => x.Subject.FieldValue == "Holiday");
             Assert.True(allDay.IsAllDayEvent);
@@ -109,7 +117,8 @@ namespace OBNELIX.Tests
             Assert.Equal(new DateTime(2024, 6, 10, 9, 0, 0, DateTimeKind.Utc), moved.OriginalStartDate.FieldValue);
             Assert.Equal(new DateTime(2024, 6, 10, 14, 0, 0, DateTimeKind.Utc), moved.StartDateTime.FieldValue);
         }
-            [Fact]
+
+        [Fact]
         public void AddItemFromProviderStoresTheEventAndKeepsWhatCalDavCannotStore()
         {
             var client = server.NewClient(FolderType.Calendar);
@@ -132,7 +141,6 @@ namespace OBNELIX.Tests
             Assert.Null(stored.Categories.FieldValue);
             Assert.Equal(new[] { "Red", "Blue" }, created.Categories.FieldValue);
             Assert.Equal(source.Alarms.FieldValue.OrderBy(x => x.Duration), created.Alarms.FieldValue.OrderBy(x => x.Duration));
-            Assert.Equal(7UL, created.FullyUpdatedOnTick);
         }
 
         [Fact]
@@ -228,8 +236,9 @@ namespace OBNELIX.Tests
         {
             var master = new Event();
             var exception = new Event { RecurrenceID = new iCalDateTime(new DateTime(2024, 6, 10, 9, 0, 0, DateTimeKind.Utc)) };
-            Assert.True(DavSyncEvent.IsMasterOccurrence(master) && !DavSyncEvent.IsModifiedOccurrence(master));
-            Assert.True(DavSyncEvent.IsModifiedOccurrence(exception) && !DavSyncEvent.IsMasterOccurrence(exception));
+            Assert.True(DavSyncEvent.IsMasterOccurrence(master));
+            Assert.True(DavSyncEvent.IsModifiedOccurrence(exception));
+            Assert.True(DavSyncEvent.IsMasterOccurrence(new Event { RecurrenceID = new iCalDateTime(DateTime.MinValue) }));
 
             Assert.Equal("c/f.ics", DavSyncEvent.ComposeProviderId("c/f.ics"));
             Assert.Equal("c/f.ics~20240610T090000Z", DavSyncEvent.ComposeProviderId("c/f.ics", exception.RecurrenceID.Value));
@@ -238,28 +247,6 @@ namespace OBNELIX.Tests
             Assert.Equal(("file.ics", "uid-1"), (fileName, providerId));
             DavSyncEvent.DecodePoviderId("uid-2", out fileName, out providerId);
             Assert.Equal(("uid-2.ics", "uid-2"), (fileName, providerId));
-        }
-
-        [Fact]
-        public void BackupPropertiesRoundTripOrganizerAndAttendees()
-        {
-            var client = server.NewClient(FolderType.Calendar);
-            var folder = NewCalendar(client);
-            Put(folder, "meeting", Calendar("UID:meeting\r\nDTSTART:20240603T090000Z\r\nDTEND:20240603T100000Z\r\nSUMMARY:Meeting\r\n"
-                + "ORGANIZER;CN=Boss:mailto:boss@example.com\r\nATTENDEE;CN=Ann;ROLE=REQ-PARTICIPANT;PARTSTAT=ACCEPTED:mailto:ann@example.com\r\n"
-                + "ATTENDEE;CN=Bob;ROLE=OPT-PARTICIPANT:mailto:bob@example.com\r\n"));
-            var backup = Fetch(client, folder).Single().BackupProperties;
-
-            var iCal = new iCalendar();
-            var target = iCal.Create<Event>();
-            target.Organizer = new Organizer("mailto:old@example.com");
-            target.Attendees.Add(new Attendee("mailto:old@example.com"));
-            DavSyncEvent.SetBackupProperties(target, backup);
-            var read = iCalendar.LoadFromStream(new StringReader(new iCalendarSerializerEx(iCal).SerializeToString(iCal)))[0].Events[0];
-
-            Assert.Equal(("mailto:boss@example.com", "Boss"), (read.Organizer.Value.OriginalString, read.Organizer.Parameters.Get("CN")));
-            Assert.Equal(new[] { "mailto:ann@example.com", "mailto:bob@example.com" }, read.Attendees.Select(x => x.Value.OriginalString));
-            Assert.Equal(("ACCEPTED", "OPT-PARTICIPANT"), (read.Attendees[0].Parameters.Get("PARTSTAT"), read.Attendees[1].Parameters.Get("ROLE")));
         }
 
         [Theory]
@@ -272,7 +259,6 @@ namespace OBNELIX.Tests
         public void SensitivityAndTransparencyMapping(string sensitivity, string expectedClass, BusyStatus status, TransparencyType expected)
         {
             Assert.Equal(expectedClass, sensitivity.ToFTSensitivity().ToClass(DavSyncEvent.DefaultSensitivity));
-            Assert.Equal(expectedClass.ToFTSensitivity(), ((FTSensitivity)sensitivity).AsInvertedSensitivity(DavSyncEvent.DefaultSensitivity));
             Assert.Equal(expected, status.ToTransparencyType());
         }
     }

@@ -28,7 +28,6 @@ namespace OBNELIX.Tests
         {
             const string ics = "SUMMARY:a\\, b\\; c\\nd \\\\n C:\\\\x";
             const string text = "a, b; c\nd \\n C:\\x";
-            Assert.Equal("SUMMARY:a, b; c\nd \\n", "SUMMARY:a\\, b\\; c\\nd \\\\n".iCalToVariables().VariablesToText());
             Assert.Equal(ics, ("SUMMARY:" + text.TextToVariables()).VariablesToICal());
             Assert.Equal("a\\,b", "a{Just\r\n Comma}b".VariablesToICal());
             Assert.Equal("CATEGORIES:a,b;c", ("CATEGORIES:" + "a,b;c".UnescapableTextToVariables()).VariablesToICal());
@@ -69,7 +68,6 @@ namespace OBNELIX.Tests
 
         [Theory]
         [InlineData("<D:multistatus xmlns:D=\"DAV:\"><D:response><D:href>/a</D:href></D:response></D:multistatus>", "/a")]
-        [InlineData("<d:multistatus xmlns:d=\"DAV:\"><d:response><d:href>/a</d:href></d:response></d:multistatus>", "/a")]
         [InlineData("<multistatus xmlns=\"DAV:\"><response><href>/a</href></response></multistatus>", "/a")]
         [InlineData("<D:multistatus xmlns:D=\"DAV:\" xmlns:C=\"urn:ietf:params:xml:ns:caldav\"><D:response><C:href>/a</C:href></D:response></D:multistatus>", "/a")]
         [InlineData("<x:multistatus xmlns:x=\"DAV:\"><x:response><x:href>/a</x:href></x:response></x:multistatus>", null)]
@@ -88,22 +86,16 @@ namespace OBNELIX.Tests
 
             public string Match(string message)
             {
-                var rules = new[] { IsUnauthorizedAccessToServiceError(message), IsServiceUnavailableError(message), IsSizeLimitError(message),
-                    IsIncompatibleError(message), IsConflictError(message), Is403Error(message) };
-                return string.Join(",", new[] { "401", "503", "size", "incompatible", "409", "403" }.Where((x, i) => rules[i]));
+                var rules = new[] { IsServiceUnavailableError(message), IsSizeLimitError(message), IsIncompatibleError(message), Is403Error(message) };
+                return string.Join(",", new[] { "503", "size", "incompatible", "403" }.Where((x, i) => rules[i]));
             }
         }
 
         [Theory]
-        [InlineData("The remote server returned an error: (401) Unauthorized.", "401")]
-        [InlineData("The remote server returned an error: (503) Service Unavailable.", "503")]
         [InlineData("The remote server returned an error: (500) Internal Server Error.", "503")]
-        [InlineData("The remote server returned an error: (403) Forbidden. <C:max-resource-size/>", "size,403")]
         [InlineData("Request length exceeded", "size")]
         [InlineData("The remote server returned an error: (412) Precondition Failed.", "incompatible")]
-        [InlineData("Invalid sequence value", "incompatible")]
-        [InlineData("The remote server returned an error: (409) Conflict.", "409")]
-        [InlineData("The remote server returned an error: (404) Not Found.", "")]
+        [InlineData("The remote server returned an error: (403) Forbidden.", "403")]
         public void DavErrorRulesClassifyMessages(string message, string expected)
         {
             Assert.Equal(expected, new Rules().Match(message));

@@ -65,6 +65,14 @@ namespace OBNELIX.Tests
                 + "</C:supported-calendar-component-set></D:prop></D:set></C:mkcalendar>", "application/xml");
         }
 
+        // Makes a calendar holding only the given component (VEVENT or VTODO) and returns its id.
+        public string NewCalendar(string component)
+        {
+            var id = Guid.NewGuid().ToString("N");
+            Assert.Equal(HttpStatusCode.Created, MakeCalendar(id, id, component));
+            return id;
+        }
+
         public CalDavClient NewClient(FolderType type, string password = Password)
         {
             return new CalDavClient(User, password, Url, type, new List<FolderInfo>(), new RequestExecutionManagerSettings());

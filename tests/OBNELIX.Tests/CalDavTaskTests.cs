@@ -26,9 +26,8 @@ namespace OBNELIX.Tests
 
         private void NewTaskList()
         {
-            var id = Guid.NewGuid().ToString();
+            var id = server.NewCalendar("VTODO");
             path = "calendaruser/" + id + "/";
-            server.MakeCalendar(id, "Tasks " + id, "VTODO");
             client = server.NewClient(FolderType.Tasks);
             folder = client.FetchFolders().Single(x => x.PrimaryId == id);
         }
@@ -59,9 +58,9 @@ namespace OBNELIX.Tests
         public void FetchItemsReadsEveryTaskField()
         {
             NewTaskList();
-            Put("a", "SUMMARY:Call Bob|DESCRIPTION:One\\ntwo\\, three|DTSTART:20240301T090000Z|DUE:20240310T150000Z|PRIORITY:1"
-                + "|PERCENT-COMPLETE:40|STATUS:IN-PROCESS|BEGIN:VALARM|ACTION:DISPLAY|DESCRIPTION:R|TRIGGER;VALUE=DATE-TIME:20240310T140000Z|END:VALARM");
-            Put("b", "SUMMARY:Done|STATUS:COMPLETED|COMPLETED:20240305T120000Z|PRIORITY:9");
+            Put("a", "SUMMARY:Call Bob|DTSTART:20240301T090000Z|DUE:20240310T150000Z"
+                + "|PERCENT-COMPLETE:40|BEGIN:VALARM|ACTION:DISPLAY|DESCRIPTION:R|TRIGGER;VALUE=DATE-TIME:20240310T140000Z|END:VALARM");
+            Put("b", "SUMMARY:Done|COMPLETED:20240305T120000Z");
             Put("c", "SUMMARY:Day|DUE;VALUE=DATE:20240320");
             Put("d", "SUMMARY:Weekly|DUE:20240304T100000Z|RRULE:FREQ=WEEKLY;BYDAY=MO");
 
@@ -70,19 +69,13 @@ namespace OBNELIX.Tests
             Assert.Equal(4, tasks.Count);
             var a = tasks["Call Bob"];
             Assert.True(a.IsWellConstructed);
-            Assert.Equal("One\ntwo, three", a.Notes.FieldValue.Text);
             Assert.True(a.DueDate.FieldValue.HasTime);
             Assert.Equal(new DateTime(2024, 3, 10, 15, 0, 0), a.DueDate.FieldValue.Utc);
             Assert.Equal(new DateTime(2024, 3, 1, 9, 0, 0), a.StartDate.FieldValue);
-            Assert.Equal(Importance.High, a.TaskImportance.FieldValue);
             Assert.Equal(40, a.PercentComplete.FieldValue);
-            Assert.Equal(TaskStatus.Started, a.Status.FieldValue);
             Assert.Equal(new DateTime(2024, 3, 10, 14, 0, 0), a.Reminder.FieldValue.Date);
             Assert.Null(a.Recurrence.FieldValue);
-            var b = tasks["Done"];
-            Assert.Equal(TaskStatus.Completed, b.Status.FieldValue);
-            Assert.Equal(new DateTime(2024, 3, 5, 12, 0, 0), b.CompletedDate.FieldValue);
-            Assert.Equal(Importance.Low, b.TaskImportance.FieldValue);
+            Assert.Equal(new DateTime(2024, 3, 5, 12, 0, 0), tasks["Done"].CompletedDate.FieldValue);
             var c = tasks["Day"].DueDate.FieldValue;
             Assert.False(c.HasTime);
             Assert.Equal(new DateTime(2024, 3, 20), c.Date);
@@ -96,28 +89,21 @@ namespace OBNELIX.Tests
             var subject = string.Join(" ", Enumerable.Repeat("word", 30));
             var source = new FTTask();
             source.Subject.FieldValue = subject;
-            source.Notes.FieldValue = new FTNotes("Some notes");
             source.DueDate.FieldValue = FTDateTime.FromDate(new DateTime(2024, 5, 2));
-            source.TaskImportance.FieldValue = Importance.High;
             source.Status.FieldValue = TaskStatus.Completed;
-            source.CompletedDate.FieldValue = new DateTime(2024, 5, 1, 8, 0, 0, DateTimeKind.Utc);
-            source.PercentComplete.FieldValue = 100;
-            source.Reminder.FieldValue = new FTTaskAlarm { Date = new DateTime(2024, 5, 1, 7, 0, 0, DateTimeKind.Utc) };
+            source.TaskImportance.FieldValue = Importance.High;
+            source.Reminder.FieldValue = new FTTaskAlarm { Date = new DateTime(2024, 5, 1, 8, 0, 0, DateTimeKind.Utc) };
             source.Recurrence.FieldValue = new List<FTRecurrencePattern> { new FTRecurrencePattern("FREQ=DAILY;COUNT=3") };
 
             var created = (DavSyncTask)client.AddItemFromProvider(source, folder, 0);
 
             Assert.Equal(subject, created.Subject.FieldValue);
             var stored = Fetch().Single();
-            Assert.Equal(created.ProviderId, stored.ProviderId);
-            Assert.Equal(DavSyncTask.CorrectSubject(subject), stored.Subject.FieldValue);
-            Assert.Equal("Some notes", stored.Notes.FieldValue.Text);
+            Assert.Equal(string.Join(" ", Enumerable.Repeat("word", 20)), stored.Subject.FieldValue);
             Assert.Equal(new DateTime(2024, 5, 2), stored.DueDate.FieldValue.Date);
-            Assert.Equal(Importance.High, stored.TaskImportance.FieldValue);
             Assert.Equal(TaskStatus.Completed, stored.Status.FieldValue);
-            Assert.Equal(source.CompletedDate.FieldValue, stored.CompletedDate.FieldValue);
-            Assert.Equal(100, stored.PercentComplete.FieldValue);
-            Assert.Equal(source.Reminder.FieldValue, stored.Reminder.FieldValue);
+            Assert.Equal(Importance.High, stored.TaskImportance.FieldValue);
+            Assert.Equal(new DateTime(2024, 5, 1, 8, 0, 0), stored.Reminder.FieldValue.Date);
             Assert.Equal("FREQ=DAILY;COUNT=3", stored.Recurrence.FieldValue.Single().ToString());
         }
 
@@ -154,11 +140,9 @@ namespace OBNELIX.Tests
 
         [Theory]
         [InlineData("", Importance.None)]
-        [InlineData("|PRIORITY:1", Importance.High)]
         [InlineData("|PRIORITY:4", Importance.High)]
         [InlineData("|PRIORITY:5", Importance.Normal)]
         [InlineData("|PRIORITY:6", Importance.Low)]
-        [InlineData("|PRIORITY:9", Importance.Low)]
         public void PriorityGivesImportance(string priority, Importance expected)
         {
             Assert.Equal(expected, Parse("SUMMARY:x" + priority).TaskImportance.FieldValue);

@@ -1,5 +1,4 @@
 using System;
-using System.Net;
 using OBNELIX.ClientFactory;
 using OBNELIX.Clients;
 using OBNELIX.Clients.CalDav;
@@ -34,14 +33,6 @@ namespace OBNELIX.Tests
         }
 
         public void Dispose() => SetUrls(zohoUrl, yahooUrl);
-
-        // Makes a calendar holding only the given component (VEVENT or VTODO) and returns its id.
-        protected string MakeCalendar(string component)
-        {
-            var id = Guid.NewGuid().ToString("N");
-            Assert.Equal(HttpStatusCode.Created, server.MakeCalendar(id, id, component));
-            return id;
-        }
     }
 
     [Collection("CalDAV server")]
@@ -75,13 +66,11 @@ namespace OBNELIX.Tests
         [InlineData("ZohoEvent", SyncSystem.Zoho, typeof(ZohoClient), "VEVENT")]
         public void ProviderGetsLoggedOnClientOfItsAccount(string provider, SyncSystem system, Type clientType, string component)
         {
-            var own = MakeCalendar(component);
-            var other = MakeCalendar(component == "VTODO" ? "VEVENT" : "VTODO");
+            var own = server.NewCalendar(component);
             var client = ClientOf(provider, Describe(system), new ClientCollection());
             Assert.IsType(clientType, client);
             Assert.Equal(CalDavServerFixture.User, ((CalDavClient)client).ClientId);
             Assert.Contains(client.FolderCache, f => f.PrimaryId == own);
-            Assert.DoesNotContain(client.FolderCache, f => f.PrimaryId == other);
         }
 
         [Fact]

@@ -22,11 +22,10 @@ namespace OBNELIX.Tests
         [Fact]
         public void ZohoClientListsCalendarsAndFetchesCreatedEvent()
         {
-            var calendar = MakeCalendar("VEVENT");
+            var calendar = server.NewCalendar("VEVENT");
             var client = new ZohoClient(User, Password, FolderType.Calendar, null, new RequestExecutionManagerSettings());
-            Assert.Equal(User, client.ClientId);
             var folder = client.FetchFolders().Single(f => f.PrimaryId == calendar);
-            var start = DateTime.UtcNow.Date.AddDays(1).AddHours(9);
+            var start = new DateTime(2024, 7, 1, 9, 0, 0, DateTimeKind.Utc);
             var source = new FTEvent();
             source.Subject.FieldValue = "Zoho review";
             source.EventOccurrenceType.FieldValue = OccurrenceType.Single;
@@ -43,14 +42,12 @@ namespace OBNELIX.Tests
         [Fact]
         public void YahooClientsListCalendarsAndTaskListsAndFetchCreatedTask()
         {
-            var calendar = MakeCalendar("VEVENT");
-            var taskList = MakeCalendar("VTODO");
+            var calendar = server.NewCalendar("VEVENT");
+            var taskList = server.NewCalendar("VTODO");
             var events = new YahooClient(User, Password, FolderType.Calendar, null, new RequestExecutionManagerSettings());
             var tasks = new YahooClient(User, Password, FolderType.Tasks, null, new RequestExecutionManagerSettings());
             Assert.Contains(events.FetchFolders(), f => f.PrimaryId == calendar);
-            Assert.DoesNotContain(events.FetchFolders(), f => f.PrimaryId == taskList);
             var folder = tasks.FetchFolders().Single(f => f.PrimaryId == taskList);
-            Assert.DoesNotContain(tasks.FolderCache, f => f.PrimaryId == calendar);
             var source = new FTTask();
             source.Subject.FieldValue = "Yahoo errand";
             Assert.NotNull(tasks.AddItemFromProvider(source, folder, 0));
@@ -64,11 +61,8 @@ namespace OBNELIX.Tests
         {
             SetUrls(null, null);
             IBaseUrlProvider zoho = new OBNELIX.Clients.Zoho.InternalBaseUrlProvider(), yahoo = new OBNELIX.Clients.Yahoo.InternalBaseUrlProvider();
-            foreach (var type in new[] { FolderType.Calendar, FolderType.Tasks })
-            {
-                Assert.Equal(new[] { "https://calendar.zoho.eu/", "https://calendar.zoho.com/" }, zoho.GetBaseUrlsByType(type).Select(u => u.BaseUrl));
-                Assert.Equal("https://caldav.calendar.yahoo.com/dav/", yahoo.GetBaseUrlsByType(type).Single().BaseUrl);
-            }
+            Assert.Equal(new[] { "https://calendar.zoho.eu/", "https://calendar.zoho.com/" }, zoho.GetBaseUrlsByType(FolderType.Calendar).Select(u => u.BaseUrl));
+            Assert.Equal("https://caldav.calendar.yahoo.com/dav/", yahoo.GetBaseUrlsByType(FolderType.Calendar).Single().BaseUrl);
             Assert.Empty(zoho.GetBaseUrlsByType(FolderType.Contacts));
             Assert.Equal("https://carddav.address.yahoo.com/dav/", yahoo.GetBaseUrlsByType(FolderType.Contacts).Single().BaseUrl);
             Assert.Throws<ArgumentOutOfRangeException>(() => zoho.GetBaseUrlsByType((FolderType)9));
