@@ -196,15 +196,15 @@ namespace OBNELIX.Clients
             : base(webException.Message, webException)
         {
             StatusCode = response.StatusCode;
-            // the answer can be read once, and a request that fails again throws the same exception
-            if (!webException.Data.Contains("Body"))
+            // a request run again fails with the answer it already read
+            var stream = response.GetResponseStream();
+            if (stream?.CanRead == true)
             {
-                using (var reader = new StreamReader(response.GetResponseStream() ?? Stream.Null))
+                using (var reader = new StreamReader(stream))
                 {
-                    webException.Data["Body"] = reader.ReadToEnd();
+                    Body = reader.ReadToEnd();
                 }
             }
-            Body = (string)webException.Data["Body"];
         }
 
         public HttpStatusCode StatusCode { get; }

@@ -72,7 +72,8 @@ namespace OBNELIX.Tests
         public void FailureEndsInTypedException(int status, string body, Type expected, int expectedRequests)
         {
             Answer(status, body, 5);
-            Assert.Throws(expected, () => manager.ExecuteRequestSafellyPlus(Send, retryAttempts: 3));
+            var request = WebRequest.Create(url); // built once and run again on a retry, as the client's requests are
+            Assert.Throws(expected, () => manager.ExecuteRequestSafellyPlus(() => { requests++; return request.GetResponse(); }, retryAttempts: 3));
             Assert.Equal(expectedRequests, requests);
         }
 
