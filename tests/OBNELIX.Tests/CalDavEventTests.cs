@@ -77,12 +77,14 @@ namespace OBNELIX.Tests
                 + "EXDATE:20240617T090000Z\r\nSUMMARY:Weekly\r\n",
                 "UID:weekly\r\nRECURRENCE-ID:20240610T090000Z\r\nDTSTART:20240610T140000Z\r\nDTEND:20240610T150000Z\r\nSUMMARY:Moved\r\n"));
             Put(folder, "broken", Calendar("UID:broken\r\nDTSTART:20240610T100000Z\r\nRRULE:FREQ=WEEKLY;INTERVAL=0\r\nSUMMARY:Broken\r\n"));
+            Put(folder, "nosummary", Calendar("UID:nosummary\r\nDTSTART:20240611T100000Z\r\nDTEND:20240611T110000Z\r\nLOCATION:Room 3\r\n"));
 
             var items = Fetch(client, folder);
 
-            Assert.Equal(5, items.Count);
+            Assert.Equal(6, items.Count);
             Assert.False(items.Single(x => x.ProviderId.EndsWith("broken.ics")).IsWellConstructed);
             Assert.All(items.Where(x => !x.ProviderId.EndsWith("broken.ics")), x => Assert.True(x.IsWellConstructed));
+            Assert.Equal("Room 3", items.Single(x => x.ProviderId.EndsWith("nosummary.ics")).Location.FieldValue);
             var timed = items.Single(x => x.Subject.FieldValue == "Timed");
             Assert.Equal(("Some notes", "Room 1"), (timed.Notes.FieldValue.AsPlainText, timed.Location.FieldValue));
             Assert.Equal(new DateTime(2024, 6, 10, 8, 0, 0, DateTimeKind.Utc), timed.StartDateTime.FieldValue);

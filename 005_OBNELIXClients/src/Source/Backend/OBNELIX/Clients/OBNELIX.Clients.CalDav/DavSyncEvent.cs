@@ -208,7 +208,7 @@ namespace OBNELIX.Clients.CalDav
                 }
 
                 Subject.FieldValue = davEvent.Summary.VariablesToText();
-                if (client.SyncSystem == SyncSystem.CalDav && Subject.FieldValue.Equals("NO SUBJECT")) {
+                if (client.SyncSystem == SyncSystem.CalDav && Subject.FieldValue == "NO SUBJECT") {
                     Subject.FieldValue = "";
                 }
                 Notes.FieldValue = !string.IsNullOrEmpty(davEvent.Description) ? new FTNotes(davEvent.Description.VariablesToText(), false) : null;
