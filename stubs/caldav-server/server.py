@@ -40,6 +40,9 @@ class Layer:
         destination = environ.get("HTTP_DESTINATION", "")
         if method == "MOVE" and destination.startswith("/"):
             environ["HTTP_DESTINATION"] = "http://" + environ["HTTP_HOST"] + destination
+        # "If-Match: *" holds for any item that exists (RFC 7232 3.1); Radicale compares "*" with the item's ETag
+        if method == "PUT" and environ.get("HTTP_IF_MATCH") == "*" and self.call(environ, "GET", environ.get("PATH_INFO", "/"))[0].startswith("200"):
+            del environ["HTTP_IF_MATCH"]
         if method != "REPORT":
             return self.app(environ, start_response)
         body = environ["wsgi.input"].read(int(environ.get("CONTENT_LENGTH") or 0))

@@ -29,6 +29,17 @@ namespace OBNELIX.Tests
         }
 
         [Fact]
+        public void LogOnAndFolderListReportAServerThatIsDown()
+        {
+            var down = new CalDavServerFixture();
+            var client = down.NewClient(FolderType.Calendar);
+            down.Dispose();
+
+            Assert.IsType<WebException>(Assert.ThrowsAny<Exception>(() => down.NewClient(FolderType.Calendar)).InnerException);
+            Assert.Equal("Failed to get CalDav folder list", Assert.ThrowsAny<Exception>(() => client.FetchFolders()).Message);
+        }
+
+        [Fact]
         public void FolderListHoldsTheClientsKindWithNamesAndTheDefault()
         {
             var calendar = Guid.NewGuid().ToString();

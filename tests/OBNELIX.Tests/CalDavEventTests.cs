@@ -69,7 +69,7 @@ namespace OBNELIX.Tests
             var client = server.NewClient(FolderType.Calendar);
             var folder = NewCalendar(client);
             Put(folder, "timed", Calendar(Berlin, "UID:timed\r\nDTSTART;TZID=Europe/Berlin:20240610T100000\r\nDTEND;TZID=Europe/Berlin:20240610T113000\r\n"
-                + "SUMMARY:Timed\r\nDESCRIPTION:Some notes\r\nLOCATION:Room 1\r\nORGANIZER;CN=Boss:mailto:boss@example.com\r\n"
+                + "SUMMARY:Timed\r\nDESCRIPTION:Some notes\r\nLOCATION:Room 1\r\nORGANIZER;CN=Boss;DIR=\"ldap://example.com/cn=Boss\":mailto:boss@example.com\r\n"
                 + "ATTENDEE;CN=Ann;ROLE=REQ-PARTICIPANT;PARTSTAT=ACCEPTED:mailto:ann@example.com\r\nATTENDEE;CN=Bob;ROLE=OPT-PARTICIPANT:mailto:bob@example.com\r\n"
                 + "BEGIN:VALARM\r\nACTION:DISPLAY\r\nDESCRIPTION:Reminder\r\nTRIGGER:-PT15M\r\nEND:VALARM\r\n"));
             Put(folder, "allday", Calendar("UID:allday\r\nDTSTART;VALUE=DATE:20240612\r\nDTEND;VALUE=DATE:20240613\r\nSUMMARY:Holiday\r\n"));
@@ -101,7 +101,8 @@ namespace OBNELIX.Tests
             target.Attendees.Add(new Attendee("mailto:old@example.com"));
             DavSyncEvent.SetBackupProperties(target, timed.BackupProperties);
             var read = iCalendar.LoadFromStream(new StringReader(new iCalendarSerializerEx(iCal).SerializeToString(iCal)))[0].Events[0];
-            Assert.Equal(("mailto:boss@example.com", "Boss"), (read.Organizer.Value.OriginalString, read.Organizer.Parameters.Get("CN")));
+            Assert.Equal(("mailto:boss@example.com", "Boss", "ldap://example.com/cn=Boss"),
+                (read.Organizer.Value.OriginalString, read.Organizer.Parameters.Get("CN"), read.Organizer.Parameters.Get("DIR")));
             Assert.Equal(new[] { "mailto:ann@example.com", "mailto:bob@example.com" }, read.Attendees.Select(x => x.Value.OriginalString));
             Assert.Equal(("ACCEPTED", "OPT-PARTICIPANT"), (read.Attendees[0].Parameters.Get("PARTSTAT"), read.Attendees[1].Parameters.Get("ROLE")));
 
@@ -152,14 +153,17 @@ namespace OBNELIX.Tests
             var folder = NewCalendar(client);
             var other = NewCalendar(client);
             Put(folder, "weekly", Calendar("UID:weekly\r\nDTSTART:20240603T090000Z\r\nDTEND:20240603T100000Z\r\nRRULE:FREQ=WEEKLY;COUNT=5\r\n"
-                + "SUMMARY:Weekly\r\nSEQUENCE:0\r\nLAST-MODIFIED:20240101T000000Z\r\n"));
+                + "SUMMARY:Weekly\r\nSEQUENCE:0\r\nLAST-MODIFIED:20240101T000000Z\r\nATTENDEE:mailto:ann@example.com\r\nATTENDEE;ROLE=OPT-PARTICIPANT:mailto:bob@example.com\r\n"));
             var master = Fetch(client, folder).Single();
 
             var changed = (FTEvent)master.Clone();
             changed.Subject.FieldValue = "Renamed";
             changed.Notes.FieldValue = new FTNotes("New notes");
+            changed.RequiredAttendees.FieldValue = new List<FTAttendee> { new FTAttendee { Email = "carl@example.com" } };
+            changed.OptionalAttendees.SetFieldHasNoValue();
             var updated = (FTEvent)client.UpdateItemFromProvider(master.ProviderId, changed, folder, 0);
             Assert.Equal(("Renamed", "New notes"), (updated.Subject.FieldValue, updated.Notes.FieldValue.AsPlainText));
+            Assert.Equal(("carl@example.com", "bob@example.com"), (Assert.Single(updated.RequiredAttendees.FieldValue).Email, Assert.Single(updated.OptionalAttendees.FieldValue).Email));
             var text = server.Get($"calendaruser/{folder.PrimaryId}/weekly.ics").Replace("\r\n ", "");
             Assert.Contains("SEQUENCE:1\r\n", text);
             Assert.DoesNotContain("LAST-MODIFIED:20240101T000000Z", text);

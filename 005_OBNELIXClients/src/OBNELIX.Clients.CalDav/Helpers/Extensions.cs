@@ -201,8 +201,8 @@ namespace OBNELIX.Clients.CalDav.Helpers
 		}
 
 		// Organizer and attendees: required, optional, and resources (as optional attendees of CUTYPE=RESOURCE; which are
-		// resources stays missing data). Parameters the server gave an attendee (PARTSTAT, RSVP...) are kept, the ones of
-		// the source's backup properties (DavSyncEvent.GetBackupProperties) added.
+		// resources stays missing data); a group the source leaves without a value stays as it is. Parameters the server
+		// gave an attendee (PARTSTAT, RSVP...) are kept, the ones of the source's backup properties (DavSyncEvent.GetBackupProperties) added.
 		public static bool UpdateAttendees(this IEvent target, FTEvent source)
 		{
 			var before = AttendeesState(target);
@@ -224,7 +224,7 @@ namespace OBNELIX.Clients.CalDav.Helpers
 			if (source.RequiredAttendees.FieldHasValue || source.OptionalAttendees.FieldHasValue || source.ResourceAttendees.FieldHasValue)
 			{
 				var current = target.Attendees.ToList();
-				var attendees = new List<IAttendee>();
+				var attendees = current.Where(x => !GroupOf(source, x).FieldHasValue).ToList();
 				var wanted = (source.RequiredAttendees.FieldValue ?? new List<FTAttendee>()).Select(x => new { Attendee = x, Role = AttendeeRoles.Required, Type = (string)null })
 					.Concat((source.OptionalAttendees.FieldValue ?? new List<FTAttendee>()).Select(x => new { Attendee = x, Role = AttendeeRoles.Optional, Type = (string)null }))
 					.Concat((source.ResourceAttendees.FieldValue ?? new List<FTAttendee>()).Select(x => new { Attendee = x, Role = AttendeeRoles.Optional, Type = "RESOURCE" }));
@@ -453,7 +453,7 @@ namespace OBNELIX.Clients.CalDav.Helpers
 			{
 				if (parameter.Length == 2 && !values.ContainsKey(parameter[0].ToUpperInvariant()))
 				{
-					values[parameter[0].ToUpperInvariant()] = parameter[1];
+					values[parameter[0].ToUpperInvariant()] = parameter[1].Trim('"');
 				}
 			}
 			var parameters = target.Parameters;
@@ -461,6 +461,14 @@ namespace OBNELIX.Clients.CalDav.Helpers
 			{
 				parameters.Add(new CalendarParameter(value.Key, value.Value));
 			}
+		}
+
+		// the group of the source an attendee of the event belongs to, as UpdateAttendees writes them
+		private static SyncListField<FTAttendee> GroupOf(FTEvent source, IAttendee attendee)
+		{
+			var role = attendee.Parameters.Get("ROLE");
+			return string.Equals(attendee.Parameters.Get("CUTYPE"), "RESOURCE", StringComparison.OrdinalIgnoreCase) ? source.ResourceAttendees
+				: role == null || AttendeeRoles.IsRequired(role) ? source.RequiredAttendees : source.OptionalAttendees;
 		}
 
 		private static string DateState(IDateTime value)

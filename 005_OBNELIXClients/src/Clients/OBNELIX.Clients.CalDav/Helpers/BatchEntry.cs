@@ -33,6 +33,10 @@ namespace OBNELIX.Clients.CalDav.Helpers
             return ItemId == other?.ItemId;
         }
 
+        public override int GetHashCode() {
+            return ItemId?.GetHashCode() ?? 0;
+        }
+
         public bool IsWithinFilter(IReadOnlyCollection<string> keys) {
             return keys.Any(key => ItemId.Contains(key));
         }

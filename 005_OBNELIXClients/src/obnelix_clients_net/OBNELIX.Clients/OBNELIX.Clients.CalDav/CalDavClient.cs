@@ -126,7 +126,7 @@ namespace OBNELIX.Clients.CalDav
                 if (!davServer.Requests.ExecuteWebRequest(fullUrl, DavMethods.DELETE, string.Empty, Encoding.UTF8, null, null, description))
                 {
                     // check whether error was 'item not found' -> item is already deleted -> this is actually acceptable
-                    if (!(RequestExecutionManager?.LastExceptionMessage?.IndexOf("not found", StringComparison.OrdinalIgnoreCase) > 0))
+                    if (!(RequestExecutionManager?.LastExceptionMessage?.IndexOf("not found", StringComparison.OrdinalIgnoreCase) >= 0))
                     {
                         return false;
                     }
@@ -221,7 +221,7 @@ namespace OBNELIX.Clients.CalDav
                             using (var response = request.EndGetResponse(result))
                             using (var responseStream = response.GetResponseStream())
                             {
-                                var encoding = response.Headers.Get("Content-Encoding");
+                                var encoding = System.Net.Http.Headers.MediaTypeHeaderValue.TryParse(response.ContentType, out var mediaType) ? mediaType.CharSet?.Trim('"') : null;
                                 var defaultEncoding = encoding != null ? Encoding.GetEncoding(encoding) : Encoding.UTF8;
                                 using (var reader = new StreamReader(responseStream ?? Stream.Null, defaultEncoding))
                                 {
@@ -369,7 +369,7 @@ namespace OBNELIX.Clients.CalDav
                 var outlookCalendar = davServer.Requests.GetWebResponseXml(url, DavMethods.PROPFIND,
                     "application/xml; charset='UTF-8'", Encoding.UTF8, null, body, description);
 
-                if (outlookCalendar == null && url.Equals(FormatRootCollectionPath()) && !url.Equals(davServer.Url.WorkingUrl))
+                if (outlookCalendar == null && url.Equals(FormatRootCollectionPath()) && !url.Equals(davServer.Url.WorkingUrl.ToString()))
                 {
                     return GetAllCalDavFolders(davServer.Url.WorkingUrl.ToString());
                 } 
@@ -1491,7 +1491,7 @@ namespace OBNELIX.Clients.CalDav
                     var ical = evt.IcalUid.ValueOr("");
                     if (!string.IsNullOrEmpty(ical))
                     {
-                        var existing = ItemCache.FirstOrDefault(x => (x as FTEvent)?.IcalUid.ToString() == ical);
+                        var existing = ItemCache.FirstOrDefault(x => (x as FTEvent)?.IcalUid.ValueOr("") == ical);
                         if (existing != null)
                         {
                             Log.Debug("[PreInsertImpl] Setting different ICalUId for item with id " + evt.IcalUid.ToString() + ", since item " + existing.GetDescriptor() + " already exists");

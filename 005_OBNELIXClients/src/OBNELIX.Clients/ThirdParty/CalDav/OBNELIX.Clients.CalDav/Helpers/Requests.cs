@@ -190,7 +190,7 @@ namespace OBNELIX.Clients.CalDav.Helpers
                     request.Headers.Add("Prefer", "return-minimal");
 
                 if (!string.IsNullOrEmpty(contentType))
-                    request.ContentType = "text/xml";
+                    request.ContentType = contentType;
 
                 if (method == DavMethods.PUT)
                 {
@@ -232,7 +232,7 @@ namespace OBNELIX.Clients.CalDav.Helpers
             {
                 return (HttpWebResponse)req.GetResponse();
             }
-            catch (WebException ex)
+            catch (WebException ex) when (ex.Response != null)
             {
                 return (HttpWebResponse)ex.Response;
             }
@@ -306,11 +306,11 @@ namespace OBNELIX.Clients.CalDav.Helpers
                 headers.Add("Depth", "1");
             }
 
-            if (method == DavMethods.PUT == false)//for RFC 4918 10.5: Server MUST ignore this header for methods other than PUT
-            {
-                if (isUpdate != null && useIfMatch)
-                    headers.Add(isUpdate.Value ? "If-Match" : "If-None-Match", "*");
+            if (method == DavMethods.PUT && isUpdate != null && useIfMatch)//for RFC 4918 10.5: Server MUST ignore this header for methods other than PUT
+                headers.Add(isUpdate.Value ? "If-Match" : "If-None-Match", "*");
 
+            if (method == DavMethods.PUT == false)
+            {
                 if (preferReturnMinimal)
                     headers.Add("Prefer", "return-minimal");
             }

@@ -447,7 +447,10 @@ namespace OBNELIX.Clients.CalDav
         {
             if (transitionTime.IsFixedDateRule)
             {
-                return new DateTime(year, transitionTime.Month, transitionTime.Day);
+                return new DateTime(year, transitionTime.Month, transitionTime.Day,
+                                    transitionTime.TimeOfDay.Hour,
+                                    transitionTime.TimeOfDay.Minute,
+                                    transitionTime.TimeOfDay.Second);
             }
             else
             {
@@ -640,11 +643,13 @@ namespace OBNELIX.Clients.CalDav
             var organizer = entries.FirstOrDefault(x => x.StartsWith("ORGANIZER"));
             if (organizer != null)
             {
+                var organizerProperty = CalendarPropertyFromString(organizer);
                 davEvent.Properties.Remove("ORGANIZER");
-                davEvent.Properties.Add(CalendarPropertyFromString(organizer));
+                if (organizerProperty != null)
+                    davEvent.Properties.Add(organizerProperty);
             }
             davEvent.Properties.Clear("ATTENDEE");
-            foreach (var calendarProperty in entries.Where(x => x.StartsWith("ATTENDEE")).Select(CalendarPropertyFromString))
+            foreach (var calendarProperty in entries.Where(x => x.StartsWith("ATTENDEE")).Select(CalendarPropertyFromString).Where(x => x != null))
             {
                 davEvent.Properties.Add(calendarProperty);
             }
@@ -665,13 +670,14 @@ namespace OBNELIX.Clients.CalDav
 
         private static string CalendarPropertyToString(string name, string value, ICalendarParameterCollection parameters)
         {
-            var paramsString = string.Join(";", parameters.Select(x => x.Name + "=" + x.Value));
+            // a parameter value holding a colon is quoted (RFC 5545 3.2), so the colon before the value is found
+            var paramsString = string.Join(";", parameters.Select(x => x.Name + "=" + (x.Value?.Contains(":") == true ? "\"" + x.Value + "\"" : x.Value)));
             return name + (string.IsNullOrEmpty(paramsString) ? string.Empty : ";" + paramsString) + ":" + value;
         }
 
         private static CalendarProperty CalendarPropertyFromString(string serialized)
         {
-            var valStart = serialized.IndexOf(":", StringComparison.Ordinal) + 1;
+            var valStart = serialized.IndexOf(":", serialized.LastIndexOf("\"", StringComparison.Ordinal) + 1, StringComparison.Ordinal) + 1;
             if (valStart == 0 || valStart == serialized.Length)
             {
                 return null;
@@ -691,8 +697,8 @@ namespace OBNELIX.Clients.CalDav
             var property = new CalendarProperty(serialized.Substring(0, paramsStart), value);
             property.Parameters.AddRange((serialized.Substring(paramsStart + 1, valStart - paramsStart - 2)
                 .Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)
-                .Select(x => x.Split('=')))
-                .Select(x => new CalendarParameter(x[0], x[1])));
+                .Select(x => x.Split(new[] { '=' }, 2)))
+                .Select(x => new CalendarParameter(x[0], x[1].Trim('"'))));
             return property;
         }
 
