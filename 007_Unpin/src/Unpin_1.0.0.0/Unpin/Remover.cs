@@ -20,7 +20,7 @@ namespace Unpin
                     foreach (string item in linkFiles.Where(x => x.EndsWith(".lnk")))
                     {
                         var presTargetPath = GetShortcutTargetFile(item);
-                        if (presTargetPath == filePath)
+                        if (string.Equals(presTargetPath, filePath, StringComparison.OrdinalIgnoreCase))
                         {
                             var proc = new ProcessStartInfo();
                             proc.Verb = "taskbarunpin";
