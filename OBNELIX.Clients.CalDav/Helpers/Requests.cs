@@ -43,11 +43,9 @@ namespace OBNELIX.Clients.CalDav.Helpers
             {
                 req.ContentType = "text/xml";
 
-                var cont = content.ToString();
-
                 using (var writer = new StreamWriter(str))
                 {
-                    writer.Write(cont);
+                    writer.Write(content.ToString());
                 }
             }, headers);
         }
@@ -75,14 +73,14 @@ namespace OBNELIX.Clients.CalDav.Helpers
             {
                 foreach (var pair in headers)
                 {
-                    var pValue = Convert.ToString(pair.Value);
+                    var value = Convert.ToString(pair.Value);
                     if (pair.Key.Is("User-Agent"))
                     {
-                        request.UserAgent = pValue;
+                        request.UserAgent = value;
                     }
                     else
                     {
-                        request.Headers[pair.Key] = pValue;
+                        request.Headers[pair.Key] = value;
                     }
                 }
             }
@@ -101,12 +99,12 @@ namespace OBNELIX.Clients.CalDav.Helpers
             using (var respStream = response.GetResponseStream())
             using (var reader = new StreamReader(respStream))
             {
-                var content1 = reader.ReadToEnd();
+                var responseText = reader.ReadToEnd();
 
                 return new StatusValueHeaderResponse()
                 {
                     StatusCode = response.StatusCode,
-                    ResponseValue = content1,
+                    ResponseValue = responseText,
                     Headers = response.Headers
                 };
             }
@@ -247,34 +245,26 @@ namespace OBNELIX.Clients.CalDav.Helpers
         internal bool ExecuteWebRequest(string fullUrl, DavMethods method,
             string contentType, Encoding encoding, bool? isUpdate, string body, string resizedBody, string requestDescription)
         {
-            var _fullUrl = fullUrl;
-            var _contentType = contentType;
-            var _encoding = encoding;
-            string _resizedBody = resizedBody;
-
-
             var headers = FormatHeaders(method, body, isUpdate, false, true);
-            var req = FormatWebRequest(fullUrl, method, contentType, _encoding, body, headers);
+            var req = FormatWebRequest(fullUrl, method, contentType, encoding, body, headers);
 
-            bool result = !string.IsNullOrEmpty(requestExecutionManager.ExecuteRequestSafellyPlus(() =>
+            return !string.IsNullOrEmpty(requestExecutionManager.ExecuteRequestSafellyPlus(() =>
                 {
-                    {
-                        req.GetResponse().Close();
-                        log.Debug(new AbstractLogMessageGenerator(() => $"Executed request: {requestDescription}"));
+                    req.GetResponse().Close();
+                    log.Debug(new AbstractLogMessageGenerator(() => $"Executed request: {requestDescription}"));
 
-                        return "OK";
-                    }
+                    return "OK";
                 }, null,
                 () =>
                 {
-                    if (_resizedBody == null)
+                    if (resizedBody == null)
                     {
                         log.Debug("Resized body is not set for [{0}]", requestDescription);
                         return false;
                     }
 
-                    headers = FormatHeaders(method, _resizedBody, isUpdate, false, true);
-                    req = FormatWebRequest(_fullUrl, method, _contentType, _encoding, _resizedBody, headers);
+                    headers = FormatHeaders(method, resizedBody, isUpdate, false, true);
+                    req = FormatWebRequest(fullUrl, method, contentType, encoding, resizedBody, headers);
                     log.Info("Will try to [{0}] with previous Notes value.", requestDescription);
                     return true;
                 }, requestDescription, null, body,
@@ -282,12 +272,11 @@ namespace OBNELIX.Clients.CalDav.Helpers
                 () =>
                 {
                     headers = FormatHeaders(method, body, isUpdate, false, false);
-                    req = FormatWebRequest(_fullUrl, method, _contentType, _encoding, body, headers);
+                    req = FormatWebRequest(fullUrl, method, contentType, encoding, body, headers);
                     log.Info("Will try to [{0}] without IF-MATCH header", requestDescription);
 
                     return true;
                 }));
-            return result;
         }
 
         internal WebHeaderCollection FormatHeaders(DavMethods method, string body,
@@ -309,7 +298,7 @@ namespace OBNELIX.Clients.CalDav.Helpers
             if (method == DavMethods.PUT && isUpdate != null && useIfMatch)//for RFC 4918 10.5: Server MUST ignore this header for methods other than PUT
                 headers.Add(isUpdate.Value ? "If-Match" : "If-None-Match", "*");
 
-            if (method == DavMethods.PUT == false)
+            if (method != DavMethods.PUT)
             {
                 if (preferReturnMinimal)
                     headers.Add("Prefer", "return-minimal");
@@ -320,9 +309,9 @@ namespace OBNELIX.Clients.CalDav.Helpers
 
         internal XmlDocument GetWebResponseXml(string fullUrl, DavMethods method, string contentType, Encoding encoding, bool? isUpdate, string body, string requestDescription, 
             bool preferReturnMinimal = true, bool useIfMatch = true, 
-            CancellationToken? ctn = null, bool retryOnCancel = false)
+            CancellationToken? cancellationToken = null, bool retryOnCancel = false)
         {
-            var ct = ctn ?? CancellationToken.None;
+            var ct = cancellationToken ?? CancellationToken.None;
             var i = 0;
             return requestExecutionManager.ExecuteRequestSafellyPlus(() =>
             {
@@ -355,7 +344,7 @@ namespace OBNELIX.Clients.CalDav.Helpers
 
                             HttpStatusCode statusCode = ((HttpWebResponse)response).StatusCode;
 
-                            if (statusCode != (HttpStatusCode)207)
+                            if (statusCode != HttpStatusCode.MultiStatus)
                             {
                                 if (method == DavMethods.PROPPATCH || method == DavMethods.REPORT)
                                 {
