@@ -214,23 +214,23 @@ namespace OBNELIX.Clients.CalDav
                 var request = (HttpWebRequest)WebRequest.Create(calDavUrl);
                 request = (HttpWebRequest)davServer.Connection.Authorize(request);
                 Log.ProfilingStartLog("GetCalendarCollection_GetResponse");
-                var incomingStream = Task.Factory.FromAsync(
+                var responseTask = Task.Factory.FromAsync(
                     (callback, state) => request.BeginGetResponse(callback, state),
                         result =>
                         {
                             using (var response = request.EndGetResponse(result))
                             using (var responseStream = response.GetResponseStream())
                             {
-                                var encoding = System.Net.Http.Headers.MediaTypeHeaderValue.TryParse(response.ContentType, out var mediaType) ? mediaType.CharSet?.Trim('"') : null;
-                                var defaultEncoding = encoding != null ? Encoding.GetEncoding(encoding) : Encoding.UTF8;
-                                using (var reader = new StreamReader(responseStream ?? Stream.Null, defaultEncoding))
+                                var charset = System.Net.Http.Headers.MediaTypeHeaderValue.TryParse(response.ContentType, out var mediaType) ? mediaType.CharSet?.Trim('"') : null;
+                                var encoding = charset != null ? Encoding.GetEncoding(charset) : Encoding.UTF8;
+                                using (var reader = new StreamReader(responseStream ?? Stream.Null, encoding))
                                 {
                                     return reader.ReadToEnd();
                                 }
                             }
                         }, null);
 
-                var responseText = incomingStream.Result;
+                var responseText = responseTask.Result;
                 Log.ProfilingEndLog("GetCalendarCollection_GetResponse");
                 if (string.IsNullOrEmpty(responseText)) return null;
                 Log.ProfilingStartLog("GetCalendarCollection_LoadFromStream");
@@ -366,14 +366,14 @@ namespace OBNELIX.Clients.CalDav
                 var description = string.Format("Retrieving CalDav folders");
                 if (string.IsNullOrEmpty(url)) url = FormatRootCollectionPath();
 
-                var outlookCalendar = davServer.Requests.GetWebResponseXml(url, DavMethods.PROPFIND,
+                var foldersXml = davServer.Requests.GetWebResponseXml(url, DavMethods.PROPFIND,
                     "application/xml; charset='UTF-8'", Encoding.UTF8, null, body, description);
 
-                if (outlookCalendar == null && url.Equals(FormatRootCollectionPath()) && !url.Equals(davServer.Url.WorkingUrl.ToString()))
+                if (foldersXml == null && url.Equals(FormatRootCollectionPath()) && !url.Equals(davServer.Url.WorkingUrl.ToString()))
                 {
                     return GetAllCalDavFolders(davServer.Url.WorkingUrl.ToString());
                 } 
-                if(outlookCalendar == null)
+                if(foldersXml == null)
                 {
                     throw new Exception("Failed to get CalDav folder list");
                 }
@@ -383,7 +383,7 @@ namespace OBNELIX.Clients.CalDav
                 const string calVtodo = "VTODO";
                 const string calVevent = "VEVENT";
 
-                var calendarPaths = outlookCalendar.DocumentElement?.ChildNodes.OfType<XmlElement>().Where(calNode =>
+                var calendarPaths = foldersXml.DocumentElement?.ChildNodes.OfType<XmlElement>().Where(calNode =>
                        {
                            var href = calNode.GetChild("href", "D:");
                            return href != null && !href.InnerText.Contains(".ics");
@@ -420,7 +420,7 @@ namespace OBNELIX.Clients.CalDav
                         displayName = folder.GetChild(new List<string> { "propstat", "prop", "displayname" }, "D:");
                         if (displayName == null) continue;
 
-                        var isNoteFolder = false;
+                        var isTaskFolder = false;
 
                         if (ItemType == ItemType.Task)
                         {
@@ -430,15 +430,15 @@ namespace OBNELIX.Clients.CalDav
                             {
                                 if (((XmlNode)node).Attributes["name"].InnerText.Equals(calVtodo))
                                 {
-                                    isNoteFolder = true;
+                                    isTaskFolder = true;
                                 }
                             }
                         }
 
-                        var componentHrefNode = ItemType == ItemType.Task && isNoteFolder
+                        var componentName = ItemType == ItemType.Task && isTaskFolder
                                                     ? calVtodo
                                                     : (folder.GetChild(new List<string> { "propstat", "prop", "supported-calendar-component-set", "comp" }, "D:").Attributes["name"].InnerText);
-                        switch (componentHrefNode)
+                        switch (componentName)
                         {
                         case calVtodo:
                             itemType = FolderType.Task;
@@ -539,12 +539,12 @@ namespace OBNELIX.Clients.CalDav
         private IEnumerable<SyncItem> EnumerateItems(FolderInfo folder, string token, IPersistentTokenStore tokenStore)
         {
             string newToken = string.Empty;
-            IEnumerable<BatchEntry> entryLoader = ReportFolderItems(folder);
-            var filteredDeletes = entryLoader.FilterWhere(item => item.IsDelete);
+            IEnumerable<BatchEntry> entries = ReportFolderItems(folder);
+            var filteredDeletes = entries.FilterWhere(item => item.IsDelete);
 
             var converter = CreateConverter(new List<FolderInfo>(new[] { folder }));
-            var fetchedMoves = FetchItemsInternal(filteredDeletes, this.LoadPropertiesForItems, converter).SelectMany(x => x.AsEnumerable());
-            foreach (var item in fetchedMoves)
+            var fetchedItems = FetchItemsInternal(filteredDeletes, this.LoadPropertiesForItems, converter).SelectMany(x => x.AsEnumerable());
+            foreach (var item in fetchedItems)
             {
                 if (!item.IsDeleted)
                 {
@@ -637,10 +637,10 @@ namespace OBNELIX.Clients.CalDav
 
                     IEvent targetEvent = null;
 
-                    var ical = sourceEvent.IcalUid.ValueOr("");
-                    if (!string.IsNullOrEmpty(ical))
+                    var icalUid = sourceEvent.IcalUid.ValueOr("");
+                    if (!string.IsNullOrEmpty(icalUid))
                     {
-                        sourceEvent.IcalUid = Option.Some(FTEvent.CleanupIcalUId(ical));
+                        sourceEvent.IcalUid = Option.Some(FTEvent.CleanupIcalUId(icalUid));
                     }
 
                     var modifiedFields = sourceEvent.GetModifiedFields(null);
@@ -669,7 +669,7 @@ namespace OBNELIX.Clients.CalDav
                         targetEvent.Description = n;
                         var bodyReduced = serializer.SerializeToString(iCal);
                         req = requestBuilder(bodyReduced);
-                    }, options, 1, description), description, null, body, null, 5, 3, () =>
+                    }, options, SyncItem.SyncItemNotesIndex, description), description, null, body, null, 5, 3, () =>
                     {
                         targetEvent.UID = Guid.NewGuid().ToString();
                         var bodyWithNewUid = serializer.SerializeToString(iCal);
@@ -808,7 +808,7 @@ namespace OBNELIX.Clients.CalDav
                         }
                         if (missedSomeData)
                         {
-                            options.MissedFields.Add(1);
+                            options.MissedFields.Add(SyncItem.SyncItemNotesIndex);
                         }
                     }
                 }
@@ -835,8 +835,8 @@ namespace OBNELIX.Clients.CalDav
                 var description = string.Format("{0} of Task {1}", isUpdate ? "Update" : "Creation", uid);
                 Func<string, HttpWebRequest> requestBuilder = b =>
                 {
-                    var bh = davServer.Requests.FormatHeaders(DavMethods.PUT, b, isUpdate, false, true);
-                    return davServer.Requests.FormatWebRequest(fullUrl, DavMethods.PUT, "text/calendar", Encoding.UTF8, b, bh);
+                    var headers = davServer.Requests.FormatHeaders(DavMethods.PUT, b, isUpdate, false, true);
+                    return davServer.Requests.FormatWebRequest(fullUrl, DavMethods.PUT, "text/calendar", Encoding.UTF8, b, headers);
                 };
                 var req = requestBuilder(body);
 
@@ -850,7 +850,7 @@ namespace OBNELIX.Clients.CalDav
                     destinationTask.Description = n;
                     var bodyReduced = serializer.SerializeToString(iCal);
                     req = requestBuilder(bodyReduced);
-                }, options, 1, description),
+                }, options, SyncItem.SyncItemNotesIndex, description),
                     targetDescription: description, targetItemBody: body) == null)
                 {
                     return null;
@@ -914,7 +914,7 @@ namespace OBNELIX.Clients.CalDav
 
             var description = "Update of Event " + providerId;
             providerId = SyncItem.FixProviderId(providerId);
-            var fullUrl = providerId;
+            var itemAddress = providerId;
             options = null;
             var started = false;
             try
@@ -922,13 +922,13 @@ namespace OBNELIX.Clients.CalDav
                 string itemName;
                 try
                 {
-                    itemName = Path.GetFileName(fullUrl);
+                    itemName = Path.GetFileName(itemAddress);
                 }
                 catch (Exception)
                 {
-                    itemName = StringExtentions.SplitToElements(fullUrl, '/').Last();
+                    itemName = StringExtentions.SplitToElements(itemAddress, '/').Last();
                 }
-                var calCollection = GetCalendarCollection(fullUrl);
+                var calCollection = GetCalendarCollection(itemAddress);
 
                 // In some case destination events and even collection events can be empty. Have seen what happened in yahoo caldav server.
                 if (calCollection.EventsIsNullOrEmpty()) throw new ItemNotFoundException("caldav event/task " + providerId + " not found");
@@ -949,13 +949,13 @@ namespace OBNELIX.Clients.CalDav
 
                 var resetExceptionsOnUpdate = sourceEvent.ResetExceptionsOnUpdate;
 
-                var keepException = sourceEvent.IsSingleOrMaster;
+                var updatesMaster = sourceEvent.IsSingleOrMaster;
                 var eventObject = calCollection[0].Events.First(DavSyncEvent.IsMasterOccurrence);
-                targetEvent = keepException ? eventObject : null;
+                targetEvent = updatesMaster ? eventObject : null;
                 var shouldBeFloating = eventObject.Start.TZID == null;
                 DateTime? exceptionDate = null;
                 iCalDateTime recurrenceId = null;
-                if (!keepException)
+                if (!updatesMaster)
                 {
                     exceptionDate = GetRecurrenceId(sourceEvent, shouldBeFloating);
 
@@ -964,7 +964,7 @@ namespace OBNELIX.Clients.CalDav
 
                 iCal.Events.Add(eventObject);
 
-                var canHaveExceptionsWillBeCreated = keepException && sourceEvent.DeletedOccurrences.HasValues;
+                var masterHasDeletedOccurrences = updatesMaster && sourceEvent.DeletedOccurrences.HasValues;
 
                 var recurrencePattern = eventObject.Properties.Get<RecurrencePattern>("RRULE");
 
@@ -982,7 +982,7 @@ namespace OBNELIX.Clients.CalDav
                     sourceEvent.DeletedOccurrences.FieldValue?.ForEach(del => allOccurences.Remove(del));
                     foreach (var exception in exceptions)
                     {
-                        if (!canHaveExceptionsWillBeCreated || !sourceEvent.DeletedOccurrences.FieldValue.Contains(exception.RecurrenceID.Value))
+                        if (!masterHasDeletedOccurrences || !sourceEvent.DeletedOccurrences.FieldValue.Contains(exception.RecurrenceID.Value))
                         {
                             if(allOccurences.Contains(exception.Start.Value)
                                 && sourceEvent.Subject.FieldValue == targetEvent.Summary
@@ -1055,12 +1055,12 @@ namespace OBNELIX.Clients.CalDav
                         body = body.FixExDateStamp();
                         body = body.FixRecurrenceId();
                     }
-                    var fullUrl2 = davServer.Url.BaseUrl + fullUrl;
+                    var fullUrl = davServer.Url.BaseUrl + itemAddress;
 
                     Func<string, HttpWebRequest> requestBuilder = b =>
                     {
-                        var bh = davServer.Requests.FormatHeaders(DavMethods.PUT, b, true, false, true);
-                        return davServer.Requests.FormatWebRequest(fullUrl2, DavMethods.PUT, "text/calendar", Encoding.UTF8, b, bh);
+                        var headers = davServer.Requests.FormatHeaders(DavMethods.PUT, b, true, false, true);
+                        return davServer.Requests.FormatWebRequest(fullUrl, DavMethods.PUT, "text/calendar", Encoding.UTF8, b, headers);
                     };
                     var req = requestBuilder(body);
 
@@ -1074,34 +1074,34 @@ namespace OBNELIX.Clients.CalDav
                         targetEvent.Description = n;
                         var bodyReduced = serializer.SerializeToString(iCal);
                         req = requestBuilder(bodyReduced);
-                    }, options, 1, description),
+                    }, options, SyncItem.SyncItemNotesIndex, description),
                         targetDescription: description, targetItemBody: body);
                     if (res == null)
                     {
                         return null;
                     }
                 }
-                var targetFolder2 = targetFolder;
+                var previousFolder = targetFolder;
                 if (sourceEvent.IsSingleOrMaster && sourceEvent.Folders != null)
                 {
                     targetFolder = GetFolderFromCache(sourceEvent.Folders.FirstOrDefault(), true);
-                    if (targetFolder2.PrimaryId != targetFolder.PrimaryId) // changed folder
+                    if (previousFolder.PrimaryId != targetFolder.PrimaryId) // changed folder
                     {
                         var newUrl = MakeItemPath(targetFolder.PrimaryId, itemName, false);
-                        var result = davServer.Requests.ExecuteWebRequest(davServer.Url.BaseUrl + fullUrl, DavMethods.MOVE, string.Empty, Encoding.UTF8,
+                        var result = davServer.Requests.ExecuteWebRequest(davServer.Url.BaseUrl + itemAddress, DavMethods.MOVE, string.Empty, Encoding.UTF8,
                             true, newUrl, "MOVE EVENT");
                         if (!result) return null;
-                        fullUrl = newUrl;
+                        itemAddress = newUrl;
                     }
                 }
 
                 if (AvoidReloadsForNonSyncScenarios)
                 {
-                    return new DavSyncEvent(fullUrl, exceptionDate);
+                    return new DavSyncEvent(itemAddress, exceptionDate);
                 }
 
-                var calWithNewEvents = GetCalendarCollection(fullUrl);
-                var davSyncParent = DavSyncEvent.EnumerateSyncEvents(this, calWithNewEvents[0].Events, fullUrl, targetFolder).FirstOrDefault();
+                var calWithNewEvents = GetCalendarCollection(itemAddress);
+                var davSyncParent = DavSyncEvent.EnumerateSyncEvents(this, calWithNewEvents[0].Events, itemAddress, targetFolder).FirstOrDefault();
                 var davEventItem = davSyncParent;
                 if (davEventItem?.IsWellConstructed != true) return null;
 
@@ -1126,7 +1126,7 @@ namespace OBNELIX.Clients.CalDav
                 {
                     var updatedExceptionItem = calWithNewEvents[0].Events.Where(DavSyncEvent.IsModifiedOccurrence)
                             .SingleOrDefault(x => x.RecurrenceID.Equals(recurrenceId));
-                    davEventItem = new DavSyncEvent(this, updatedExceptionItem, targetFolder, fullUrl, AccountDescription, davSyncParent);
+                    davEventItem = new DavSyncEvent(this, updatedExceptionItem, targetFolder, itemAddress, AccountDescription, davSyncParent);
                     if (!davEventItem.IsWellConstructed) return null;
                     if (davEventItem.UpdatedDate == DateTime.MinValue) davEventItem.UpdatedDate = davSyncParent.UpdatedDate;
                     if (changeVersionTick > 0)
@@ -1188,7 +1188,7 @@ namespace OBNELIX.Clients.CalDav
         }
 
         private static void UpdateEventProperties(ref IEvent destinationEvent, iCalendar iCal, FTEvent sourceEvent, bool shouldBeFloating,
-            IReadOnlyCollection<int> modifiedFields, int maxNotesLenght, out string oldDescription, out MissingDataOptions options)
+            IReadOnlyCollection<int> modifiedFields, int maxNotesLength, out string oldDescription, out MissingDataOptions options)
         {
             sourceEvent.ResetUpdatedFields(); // we actually don't want any outside updates to exist
 
@@ -1215,7 +1215,7 @@ namespace OBNELIX.Clients.CalDav
                 if (sourceEvent.Notes.FieldHasValue)
                 {
                     bool missedSomeData;
-                    var valueToSet = sourceEvent.Notes.AsPlainTextMax(maxNotesLenght, out missedSomeData).TextToVariables();
+                    var valueToSet = sourceEvent.Notes.AsPlainTextMax(maxNotesLength, out missedSomeData).TextToVariables();
                     if (!EqualityHelper.StringEquals(valueToSet, oldDescription))
                     {
                         sourceEvent.AddUpdatedField("Notes", destinationEvent.Description, valueToSet);
@@ -1224,7 +1224,7 @@ namespace OBNELIX.Clients.CalDav
                     }
                     if (missedSomeData)
                     {
-                        options.MissedFields.Add(1);
+                        options.MissedFields.Add(SyncItem.SyncItemNotesIndex);
                     }
                 }
             }
@@ -1399,7 +1399,7 @@ namespace OBNELIX.Clients.CalDav
                 return new { OperationResult = result, ParentFolder = cachedFolder };
             }).ToList();
 
-            var exception = new Lazy<Exception>(() => new ItemNotFoundException("4"));
+            var notFoundException = new Lazy<Exception>(() => new ItemNotFoundException("4"));
             var wellConstructedException = new Lazy<Exception>(() => new Exception("Not well constructed item"));
 
             foreach (var uniqueFolderSelection in gathered.Where(x => x.OperationResult.Exception == null).GroupBy(x => x.ParentFolder.PrimaryId))
@@ -1418,9 +1418,9 @@ namespace OBNELIX.Clients.CalDav
                     {
                         if (ignoreMissing)
                         {
-                            foreach (var errorItems in uniqueFolderSelection.Select(x => x.OperationResult))
+                            foreach (var errorItem in uniqueFolderSelection.Select(x => x.OperationResult))
                             {
-                                errorItems.Item = null;
+                                errorItem.Item = null;
                             }
 
                             continue;
@@ -1441,7 +1441,7 @@ namespace OBNELIX.Clients.CalDav
                         if (!items.TryGetValue(resultEntry.ItemId, out item) || item == null)
                         {
                             resultEntry.Item = null;
-                            resultEntry.Exception = exception.Value;
+                            resultEntry.Exception = notFoundException.Value;
                         }
                         else if (!item.IsWellConstructed)
                         {
@@ -1488,10 +1488,10 @@ namespace OBNELIX.Clients.CalDav
 
                 if(evt != null)
                 {
-                    var ical = evt.IcalUid.ValueOr("");
-                    if (!string.IsNullOrEmpty(ical))
+                    var icalUid = evt.IcalUid.ValueOr("");
+                    if (!string.IsNullOrEmpty(icalUid))
                     {
-                        var existing = ItemCache.FirstOrDefault(x => (x as FTEvent)?.IcalUid.ValueOr("") == ical);
+                        var existing = ItemCache.FirstOrDefault(x => (x as FTEvent)?.IcalUid.ValueOr("") == icalUid);
                         if (existing != null)
                         {
                             Log.Debug("[PreInsertImpl] Setting different ICalUId for item with id " + evt.IcalUid.ToString() + ", since item " + existing.GetDescriptor() + " already exists");
@@ -1617,7 +1617,7 @@ namespace OBNELIX.Clients.CalDav
                     throw new KeywordBaseException(string.Format("Failed to create folder '{0}'", folderName), "Failed to create folder", ExtraErrorKeyword.CreateFolder);
                 }
 
-                var entry = new FolderInfo((FolderType)(byte)ItemType, folderName, newId, null, null, folderToInsert.IsDefault, false, AccessRights.Owner, folderToInsert.GlobalId);
+                var entry = new FolderInfo((FolderType)ItemType, folderName, newId, null, null, folderToInsert.IsDefault, false, AccessRights.Owner, folderToInsert.GlobalId);
                 folderCache?.Add(entry);
                 return entry;
             }
@@ -1657,7 +1657,7 @@ namespace OBNELIX.Clients.CalDav
             public readonly string Body;
             public bool IsDelete { get; }
 
-            public static AdvancedEntry FromBatchEntry(BatchEntry entry, CalDavClient helper)
+            public static AdvancedEntry FromBatchEntry(BatchEntry entry, CalDavClient client)
             {
                 var address = entry.ItemId.Remove(0, 1);
 
@@ -1670,7 +1670,7 @@ namespace OBNELIX.Clients.CalDav
                     try
                     {
                         IICalendarCollection collection = DeserializeCollection(entry.ItemBody);
-                        iCalendar = helper.FixDeserializedCollection(collection)?[0];
+                        iCalendar = client.FixDeserializedCollection(collection)?[0];
                     }
                     catch (Exception)
                     {
@@ -1693,8 +1693,8 @@ namespace OBNELIX.Clients.CalDav
             private static IICalendarCollection DeserializeCollection(string serialized)
             {
                 bool sanitize = false;
-                string xml = serialized.FixCalendarsCollection(sanitize);
-                return new iCalendarSerializerEx().Deserialize(xml, !sanitize) as IICalendarCollection;
+                string fixedCollection = serialized.FixCalendarsCollection(sanitize);
+                return new iCalendarSerializerEx().Deserialize(fixedCollection, !sanitize) as IICalendarCollection;
             }
         }
 
