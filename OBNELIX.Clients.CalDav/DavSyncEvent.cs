@@ -24,7 +24,7 @@ namespace OBNELIX.Clients.CalDav
             return recurrenceId.HasValue ? id + "~" + recurrenceId.Value.ToIso8601String(false) : id;
         }
 
-        public static void DecodePoviderId(string complexId, out string fileName, out string providerId)
+        public static void DecodeProviderId(string complexId, out string fileName, out string providerId)
         {
             if (complexId.StartsWith(ComplexIdPrefix))
             {
@@ -46,8 +46,7 @@ namespace OBNELIX.Clients.CalDav
             var davEvent = calendarEvents?.FirstOrDefault(IsMasterOccurrence);
             if (davEvent == null)
             {
-                var syncEvent = new DavSyncEvent(client, null, folder, address, client.AccountDescription, null, isDeletion);
-                yield return syncEvent;
+                yield return new DavSyncEvent(client, null, folder, address, client.AccountDescription, null, isDeletion);
             }
             else
             {
@@ -117,7 +116,7 @@ namespace OBNELIX.Clients.CalDav
                     ? ComplexIdPrefix + fileName + ComplexIdSplitter + davEvent.UID
                     : davEvent.UID);
 
-                bool isFloating;
+                bool hasTimeZone;
                 if (isGhost || IsMasterOccurrence(davEvent))
                 {
                     ProviderId = ComposeProviderId(itemAddress);
@@ -126,8 +125,7 @@ namespace OBNELIX.Clients.CalDav
                     {
                         if (davEvent.RecurrenceRules.Count > 0)
                         {
-                            var rule = davEvent.RecurrenceRules.Select(rp => new FTRecurrencePattern(rp.ToString())).ToList();
-                            Recurrence.FieldValue = rule;
+                            Recurrence.FieldValue = davEvent.RecurrenceRules.Select(rp => new FTRecurrencePattern(rp.ToString())).ToList();
                             Recurrence.FieldValue.ForEach(x => {
                                 x.ByHour.Clear();
                                 x.ByMinute.Clear();
@@ -161,10 +159,10 @@ namespace OBNELIX.Clients.CalDav
 
                 IsAllDayEvent = davEvent.IsAllDay;
 
-                isFloating = !string.IsNullOrEmpty(davEvent.Start.TZID);
+                hasTimeZone = !string.IsNullOrEmpty(davEvent.Start.TZID);
                 if (!IsAllDayEvent)
                 {
-                    IsFloating = !isFloating && !davEvent.Start.IsUniversalTime;
+                    IsFloating = !hasTimeZone && !davEvent.Start.IsUniversalTime;
                 }
 
                 Exception startTzEx = null, endTzEx = null;
@@ -184,14 +182,14 @@ namespace OBNELIX.Clients.CalDav
                 }
                 else
                 {
-                    OlsonStartTZID = isFloating ? davEvent.Start.TZID : "UTC";
-                    OlsonEndTZID = isFloating ? davEvent.End?.TZID ?? OlsonStartTZID : "UTC";
-                    if (!isFloating && IsException)
+                    OlsonStartTZID = hasTimeZone ? davEvent.Start.TZID : "UTC";
+                    OlsonEndTZID = hasTimeZone ? davEvent.End?.TZID ?? OlsonStartTZID : "UTC";
+                    if (!hasTimeZone && IsException)
                     {
-                        var masterTsId = masterEvent?.OlsonStartTZID;
-                        if (masterTsId != null)
+                        var masterTzId = masterEvent?.OlsonStartTZID;
+                        if (masterTzId != null)
                         {
-                            OlsonStartTZID = masterTsId;
+                            OlsonStartTZID = masterTzId;
                             OlsonEndTZID = masterEvent.OlsonEndTZID;
                         }
                     }
@@ -308,9 +306,9 @@ namespace OBNELIX.Clients.CalDav
                 if (davEvent.Start.ToString()?.Contains("HKST") == true &&
                     OlsonStartTZID.Contains("Hong_Kong"))
                 {
-                    var startData = davEvent.Start.Local;
-                    if (startData.AddHours(-8) != StartDateTime.FieldValue &&
-                        startData.AddHours(-9) == StartDateTime.FieldValue)
+                    var localStart = davEvent.Start.Local;
+                    if (localStart.AddHours(-8) != StartDateTime.FieldValue &&
+                        localStart.AddHours(-9) == StartDateTime.FieldValue)
                     {
                         StartDateTime.FieldValue = StartDateTime.FieldValue.AddHours(1);
                     }
@@ -318,9 +316,9 @@ namespace OBNELIX.Clients.CalDav
                 else if (davEvent.Start.ToString()?.Contains("CST") == true &&
                     OlsonStartTZID.Contains("Shanghai"))
                 {
-                    var startData = davEvent.Start.Local;
-                    if (startData.AddHours(-8) != StartDateTime.FieldValue &&
-                        startData.AddHours(-9) == StartDateTime.FieldValue)
+                    var localStart = davEvent.Start.Local;
+                    if (localStart.AddHours(-8) != StartDateTime.FieldValue &&
+                        localStart.AddHours(-9) == StartDateTime.FieldValue)
                     {
                         StartDateTime.FieldValue = StartDateTime.FieldValue.AddHours(1);
                     }
@@ -332,9 +330,9 @@ namespace OBNELIX.Clients.CalDav
                 if (davEvent.End.ToString()?.Contains("HKST") == true &&
                     OlsonEndTZID.Contains("Hong_Kong"))
                 {
-                    var endData = davEvent.End.Local;
-                    if (endData.AddHours(-8) != EndDateTime.FieldValue &&
-                        endData.AddHours(-9) == EndDateTime.FieldValue)
+                    var localEnd = davEvent.End.Local;
+                    if (localEnd.AddHours(-8) != EndDateTime.FieldValue &&
+                        localEnd.AddHours(-9) == EndDateTime.FieldValue)
                     {
                         EndDateTime.FieldValue = EndDateTime.FieldValue.AddHours(1);
                         return;
@@ -342,9 +340,9 @@ namespace OBNELIX.Clients.CalDav
                 }
                 else if (davEvent.End.ToString()?.Contains("CST") == true && OlsonEndTZID.Contains("Shanghai"))
                 {
-                    var endData = davEvent.End.Local;
-                    if (endData.AddHours(-8) != EndDateTime.FieldValue &&
-                        endData.AddHours(-9) == EndDateTime.FieldValue)
+                    var localEnd = davEvent.End.Local;
+                    if (localEnd.AddHours(-8) != EndDateTime.FieldValue &&
+                        localEnd.AddHours(-9) == EndDateTime.FieldValue)
                     {
                         EndDateTime.FieldValue = EndDateTime.FieldValue.AddHours(1);
                     }
@@ -431,7 +429,7 @@ namespace OBNELIX.Clients.CalDav
                         GetDateTimeFromTransitionTime(x.DaylightTransitionEnd, GetRuleYearBasedOnEventTime(x, adjustedTime, false)) >= iCalDateTime.UTC)?.DaylightDelta 
                         ?? TimeSpan.Zero;
                 var adjustedUTC = adjustedTime.Add(-(timeZone.BaseUtcOffset + daylightDelta)).SetKindToUtc();
-                return (iCalDateTime?.UTC != adjustedUTC) ? adjustedUTC : (DateTime?)iCalDateTime?.UTC;
+                return (iCalDateTime?.UTC != adjustedUTC) ? adjustedUTC : iCalDateTime?.UTC;
             }
             else { return iCalDateTime?.UTC; }
         }

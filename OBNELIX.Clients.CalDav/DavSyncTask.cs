@@ -28,7 +28,7 @@ namespace OBNELIX.Clients.CalDav
         public DavSyncTask(string fullItemAddress, FolderInfo folder, CalDavClient client) : this(fullItemAddress, client.GetTaskObject(fullItemAddress), folder, client) { }
 
 
-        public DavSyncTask(string fullItemAddress, ITodo todoItem, FolderInfo folder, CalDavClient client, bool isDelete = false)
+        public DavSyncTask(string fullItemAddress, ITodo todo, FolderInfo folder, CalDavClient client, bool isDelete = false)
         {
             try
             {
@@ -41,7 +41,6 @@ namespace OBNELIX.Clients.CalDav
                     folder
                 };
 
-                ITodo todo = todoItem;
                 if (todo == null) return;
 
                 try
@@ -77,10 +76,9 @@ namespace OBNELIX.Clients.CalDav
                 } 
                 else
                 {
-                    var datetime = dueDateTime;
-                    DueDate.FieldValue = datetime.HasTime ?
-                            FTDateTime.FromDateTime(datetime.Date, datetime.TimeOfDay, datetime.UTC) :
-                            FTDateTime.FromDate(datetime.Date);
+                    DueDate.FieldValue = dueDateTime.HasTime ?
+                            FTDateTime.FromDateTime(dueDateTime.Date, dueDateTime.TimeOfDay, dueDateTime.UTC) :
+                            FTDateTime.FromDate(dueDateTime.Date);
                 }
 
                 StartDate.FieldValue = Evaluator.GetDateTimeOrDefault(todo.Start?.UTC);
@@ -97,13 +95,13 @@ namespace OBNELIX.Clients.CalDav
                 var alarm = todo.Alarms.FirstOrDefault();
                 if (alarm?.Trigger != null && alarm.Trigger.DateTime != null)
                 {
-                    var task = new FTTaskAlarm
+                    var reminder = new FTTaskAlarm
                     {
                         Date = alarm.Trigger.DateTime.HasDate && alarm.Trigger.DateTime.HasTime ? alarm.Trigger.DateTime.Value : DateTime.MinValue
                     };
-                    if (task.Date != DateTime.MinValue)
+                    if (reminder.Date != DateTime.MinValue)
                     {
-                        Reminder.FieldValue = task;
+                        Reminder.FieldValue = reminder;
                     }
                 }
 

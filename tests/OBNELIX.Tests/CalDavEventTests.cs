@@ -249,9 +249,9 @@ namespace OBNELIX.Tests
             Assert.Equal("c/f.ics", DavSyncEvent.ComposeProviderId("c/f.ics"));
             Assert.Equal("c/f.ics~20240610T090000Z", DavSyncEvent.ComposeProviderId("c/f.ics", exception.RecurrenceID.Value));
             Assert.Equal("c/f.ics~20240610T090000", DavSyncEvent.ComposeProviderId("c/f.ics", new DateTime(2024, 6, 10, 9, 0, 0)));
-            DavSyncEvent.DecodePoviderId("X-file.ics|uid-1", out var fileName, out var providerId);
+            DavSyncEvent.DecodeProviderId("X-file.ics|uid-1", out var fileName, out var providerId);
             Assert.Equal(("file.ics", "uid-1"), (fileName, providerId));
-            DavSyncEvent.DecodePoviderId("uid-2", out fileName, out providerId);
+            DavSyncEvent.DecodeProviderId("uid-2", out fileName, out providerId);
             Assert.Equal(("uid-2.ics", "uid-2"), (fileName, providerId));
         }
 
