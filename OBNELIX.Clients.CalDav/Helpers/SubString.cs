@@ -98,8 +98,7 @@ namespace OBNELIX.Clients.CalDav.Helpers
 
 		public int IndexOf(string value, int startIndex, StringComparison comparisonType)
 		{
-			var ssourcettt = startPosition + startIndex;
-			int result = originalString.IndexOf(value, ssourcettt, Length - startIndex, comparisonType);
+			int result = originalString.IndexOf(value, startPosition + startIndex, Length - startIndex, comparisonType);
 			if (result >= 0)
 				result -= startPosition;
 			return result;
@@ -189,17 +188,17 @@ namespace OBNELIX.Clients.CalDav.Helpers
 			if (!e1.MoveNext())
 				yield break;
 			var currentResult = e1.Current;
-			bool isResultMutatble = false;
+			bool isResultMutable = false;
 			while (e1.MoveNext())
 			{
 				var subStr = e1.Current;
 				if (ReferenceEquals(currentResult.originalString, subStr.originalString) &&
 					currentResult.startPosition + currentResult.Length == subStr.startPosition)
 				{
-					if (!isResultMutatble)
+					if (!isResultMutable)
 					{
 						currentResult = currentResult.Substring(0);
-						isResultMutatble = true;
+						isResultMutable = true;
 					}
 					currentResult.Length += subStr.Length;
 				}
@@ -207,7 +206,7 @@ namespace OBNELIX.Clients.CalDav.Helpers
 				{
 					yield return currentResult;
 					currentResult = subStr;
-					isResultMutatble = false;
+					isResultMutable = false;
 				}
 			}
 			yield return currentResult;

@@ -174,27 +174,27 @@ namespace OBNELIX.Clients.CalDav.Helpers
 				}
 				else
 				{
-					var bce = 0;
+					var backslashCount = 0;
 
 					foreach (var x in line + '\0')
 					{
 						if (x != '\\')
 						{
-							if (bce > 0)
+							if (backslashCount > 0)
 							{
 								if (x == ';' || x == ',')
 								{
 									// Handle even ("\\;") and odd ("\;") cases
-									if (bce % 2 == 1)
+									if (backslashCount % 2 == 1)
 									{
 										sb.Append('\\');
-										bce--;
+										backslashCount--;
 									}
 								}
 
-								sb.Append('\\', bce * 2);
+								sb.Append('\\', backslashCount * 2);
 
-								bce = 0;
+								backslashCount = 0;
 							}
 
 							if (x != '\0')
@@ -202,7 +202,7 @@ namespace OBNELIX.Clients.CalDav.Helpers
 						}
 						else
 						{
-							bce++;
+							backslashCount++;
 						}
 					}
 				}
@@ -231,18 +231,18 @@ namespace OBNELIX.Clients.CalDav.Helpers
 			return s;
 		}
 
-		private static string GetPatternWithAllSpaces(string escapedNewLine)
+		private static string GetPatternWithAllSpaces(string variable)
 		{
-			if (string.IsNullOrWhiteSpace(escapedNewLine))
-				return escapedNewLine;
+			if (string.IsNullOrWhiteSpace(variable))
+				return variable;
 
 			var resultSB = new StringBuilder();
 
-			for (var i = 0; i < escapedNewLine.Length; i++)
+			for (var i = 0; i < variable.Length; i++)
 			{
-				resultSB.Append(escapedNewLine[i]);
+				resultSB.Append(variable[i]);
 
-				if (i != escapedNewLine.Length - 1)
+				if (i != variable.Length - 1)
 					resultSB.Append(@"(\r\n|\n|\r)?\s?");
 			}
 
