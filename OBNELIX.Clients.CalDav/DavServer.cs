@@ -60,14 +60,14 @@ namespace OBNELIX.Clients.CalDav
 
         public void Logon()
         {
-            Func<CalDavBaseUrl, Exception> logonAttemptFunc = DavUrl =>
+            Func<CalDavBaseUrl, Exception> logonAttemptFunc = baseUrl =>
             {
                 Exception exception = null;
                 try
                 {
-                    this.UrlToSave = DavUrl.BaseUrl;
-                    calDavUrl.BaseUrl = DavUrl.BaseUrl;
-                    calDavUrl.WorkingUrl = new Uri(DavUrl.BaseUrl);
+                    this.UrlToSave = baseUrl.BaseUrl;
+                    calDavUrl.BaseUrl = baseUrl.BaseUrl;
+                    calDavUrl.WorkingUrl = new Uri(baseUrl.BaseUrl);
                     this.CompleteUrl();
                 }
                 catch (Exception ex)

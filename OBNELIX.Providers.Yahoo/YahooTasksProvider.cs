@@ -13,7 +13,7 @@ namespace OBNELIX.Providers.Yahoo
         {
             Client = ClientFactory.ClientFactory.CreateClient(providerDescription.SyncAccount.GetClientParameters(FolderType.Tasks), providerDescription.KnownFolderList, collection, null);
             Log.Debug(new AbstractLogMessageGenerator(() => string.Format("YahooTasksProvider {0}initialized for {1} ({2}).",
-                string.IsNullOrEmpty(((CalDavClient)(object)Client).ClientId) ? "NOT " : "", providerDescription.ReplicaDescription,
+                string.IsNullOrEmpty(((CalDavClient)Client).ClientId) ? "NOT " : "", providerDescription.ReplicaDescription,
                 providerDescription.MetastoreId.ToString("N"))));
         }
     }

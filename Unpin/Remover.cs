@@ -9,18 +9,18 @@ namespace Unpin
 {
     public static class Remover
     {
-        public static void UnpinIco(string dirPath, string fileNme)
+        public static void UnpinIco(string dirPath, string fileName)
         {
             try
             {
-                string filePath = Path.Combine(dirPath, fileNme);
+                string filePath = Path.Combine(dirPath, fileName);
                 if (File.Exists(filePath))
                 {
                     string[] linkFiles = Directory.GetFiles(Environment.GetEnvironmentVariable("userprofile") + @"\AppData\Roaming\Microsoft\Internet Explorer\Quick Launch\User Pinned\TaskBar");
                     foreach (string item in linkFiles.Where(x => x.EndsWith(".lnk")))
                     {
-                        var presTargetPath = GetShortcutTargetFile(item);
-                        if (string.Equals(presTargetPath, filePath, StringComparison.OrdinalIgnoreCase))
+                        var targetPath = GetShortcutTargetFile(item);
+                        if (string.Equals(targetPath, filePath, StringComparison.OrdinalIgnoreCase))
                         {
                             var proc = new ProcessStartInfo();
                             proc.Verb = "taskbarunpin";
